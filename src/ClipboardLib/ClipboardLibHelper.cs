@@ -688,10 +688,10 @@ public static class ClipboardLibHelper
         }
 
         // The deadline spans the whole loop: spurious wakeups must not reset the budget.
-        long deadline = Environment.TickCount64 + EarlyRestoreMaxKeyBlockMs;
+        long deadline = Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency + EarlyRestoreMaxKeyBlockMs;
         while (Volatile.Read(ref _pendingEarlyRestores) > 0)
         {
-            long left = deadline - Environment.TickCount64;
+            long left = deadline - Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
             if (left <= 0)
             {
                 log.Warn("Early clipboard restore still running after {}ms — delivering the held key event to keep the keyboard hook responsive", EarlyRestoreMaxKeyBlockMs);

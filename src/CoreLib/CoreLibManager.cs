@@ -156,7 +156,7 @@ public class CoreLibManager
 
     public void SetCoreBaseDirs(string localAppBasePath, bool forceSync, bool reset = false, bool syncModel = true)
     {
-        log.Info("Setting base dirs to core: local={} sync={}, sync-ro={}", ExpansionConfig.LocalAppBasePath,
+        log.Info("Setting base dirs to core: local={} sync={}, sync-ro={}", localAppBasePath,
             SyncFolderSettings.Describe(_syncFolders.ReadWrite),
             SyncFolderSettings.Describe(_syncFolders.ReadOnly));
         try
@@ -183,7 +183,7 @@ public class CoreLibManager
         }
     }
 
-    private void CheckForICloudSyncFolder(IReadOnlySet<string> syncedRWPaths)
+    private void CheckForICloudSyncFolder(ISet<string> syncedRWPaths)
     {
         var info = new DirectoryInfo(ICloudSyncPath);
         if (info.Exists && !syncedRWPaths.Contains(info.FullName))

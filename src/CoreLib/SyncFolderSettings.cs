@@ -24,8 +24,8 @@ public sealed class SyncFolderSettings
         ReadOnly = readOnly;
     }
 
-    public IReadOnlySet<string> ReadWrite { get; }
-    public IReadOnlySet<string> ReadOnly { get; }
+    public ISet<string> ReadWrite { get; }
+    public ISet<string> ReadOnly { get; }
 
     /// <summary>Reads both folder settings from one <c>get_local_settings</c> payload.</summary>
     public static SyncFolderSettings Parse(JsonObject localSettings)
@@ -47,7 +47,7 @@ public sealed class SyncFolderSettings
     public bool SameFoldersAs(SyncFolderSettings other)
         => ReadWrite.SetEquals(other.ReadWrite) && ReadOnly.SetEquals(other.ReadOnly);
 
-    public static string Describe(IReadOnlySet<string> folders)
+    public static string Describe(ISet<string> folders)
         => folders.Count > 0 ? string.Join(",", folders) : "None";
 
     private static void AddDirectories(JsonArray? syncDirDict, HashSet<string> readWrite, HashSet<string> readOnly)

@@ -36,12 +36,12 @@ internal static class SyncGate
     /// </summary>
     public static bool Enter()
     {
-        // The deadline uses TickCount64, which only moves forward and will not wrap; with the
+        // The deadline uses the monotonic Stopwatch clock in ms, which only moves forward and will not wrap; with the
         // default 3 minutes the wait is 180000 ms from now.
-        long deadline = Environment.TickCount64 + (long)EnterTimeout.TotalMilliseconds;
+        long deadline = (System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000)) + (long)EnterTimeout.TotalMilliseconds;
         while (Interlocked.CompareExchange(ref _gate, 1, 0) != 0)
         {
-            if (Environment.TickCount64 >= deadline)
+            if ((System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000)) >= deadline)
                 return false;
             // Polls every 50 ms instead of blocking, so the in-flight sync can end at any point; a
             // waiter may still lose the race to another entrant.

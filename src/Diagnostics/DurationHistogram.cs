@@ -74,7 +74,7 @@ public sealed class DurationHistogram
 
     public void Reset()
     {
-        Array.Clear(_buckets);
+        Array.Clear(_buckets, 0, _buckets.Length);
         _count = 0;
         _totalTicks = 0;
         _maxTicks = 0;
@@ -97,13 +97,13 @@ public sealed class DurationHistogram
 
         var sb = new StringBuilder();
         // The mean uses integer tick division, so any fractional tick is dropped.
-        sb.Append(CultureInfo.InvariantCulture, $"n={count}  avg {FormatMicros(Volatile.Read(ref _totalTicks) / count)}  max {FormatMicros(Volatile.Read(ref _maxTicks))} |");
+        sb.Append(FormattableString.Invariant($"n={count}  avg {FormatMicros(Volatile.Read(ref _totalTicks) / count)}  max {FormatMicros(Volatile.Read(ref _maxTicks))} |"));
         for (int i = 0; i < _buckets.Length; i++)
         {
             // Each bucket is read separately without a lock, so the shares can add up to slightly
             // more or less than 100% while recording is in progress.
             double share = (100.0 * Volatile.Read(ref _buckets[i])) / count;
-            sb.Append(CultureInfo.InvariantCulture, $" {_bucketLabels[i]} {share:0.0}%");
+            sb.Append(FormattableString.Invariant($" {_bucketLabels[i]} {share:0.0}%"));
         }
 
         return sb.ToString();
@@ -113,7 +113,7 @@ public sealed class DurationHistogram
     {
         double us = ticks * 1_000_000.0 / Stopwatch.Frequency;
         return us < 1000
-            ? string.Create(CultureInfo.InvariantCulture, $"{us:0}µs")
-            : string.Create(CultureInfo.InvariantCulture, $"{us / 1000:0.0}ms");
+            ? FormattableString.Invariant($"{us:0}µs")
+            : FormattableString.Invariant($"{us / 1000:0.0}ms");
     }
 }

@@ -128,8 +128,8 @@ public static class ExpansionTiming
             }
 
             // Rate-limited so a persistent slowdown does not warn on every expansion.
-            long now = Environment.TickCount64;
-            // Environment.TickCount64 is in milliseconds, so the interval is compared in ms and
+            long now = Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
+            // now is in milliseconds, so the interval is compared in ms and
             // not Stopwatch ticks.
             if (now - _lastSlowWarningTicks < SlowWarningIntervalMs)
             {

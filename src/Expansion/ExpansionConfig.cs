@@ -45,7 +45,7 @@ public class ExpansionConfig
         set
         {
             if (value)
-                ExpandingSinceTicks = Environment.TickCount64;
+                ExpandingSinceTicks = System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
             _isExpanding = value;
         }
     }
@@ -105,7 +105,7 @@ public class ExpansionConfig
     /// <summary>
     /// Longest abbreviation the core may ask about, in UTF-16 chars.
     /// </summary>
-    public static int MaxInputTextLength { get; set; }
+    public static int MaxInputTextLength { get; set; } = ResolveMaxInputTextLength();
 
     /// <summary>
     /// Only an integer from 4 to 1024 is accepted. For example "2000" or "abc" falls back to 20

@@ -70,39 +70,39 @@ public static partial class HtmlTextExtractor
     }
 
     // HTML comments
-    [GeneratedRegex("<!--.*?-->", RegexOptions.Singleline)]
-    private static partial Regex CommentBlock();
+    private static readonly Regex CommentBlockRegex = new("<!--.*?-->", RegexOptions.Singleline);
+    private static Regex CommentBlock() => CommentBlockRegex;
 
     // any remaining closing tags
-    [GeneratedRegex(@"</.*?>", RegexOptions.Singleline)]
-    private static partial Regex ClosingBlock();
+    private static readonly Regex ClosingBlockRegex = new(@"</.*?>", RegexOptions.Singleline);
+    private static Regex ClosingBlock() => ClosingBlockRegex;
 
     // the document head with <title>, <meta> and other document machinery
-    [GeneratedRegex(@"<head\b.*?</head\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase)]
-    private static partial Regex HeadBlock();
+    private static readonly Regex HeadBlockRegex = new(@"<head\b.*?</head\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+    private static Regex HeadBlock() => HeadBlockRegex;
 
-    [GeneratedRegex(@"<script\b.*?</script\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase)]
-    private static partial Regex ScriptBlock();
+    private static readonly Regex ScriptBlockRegex = new(@"<script\b.*?</script\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+    private static Regex ScriptBlock() => ScriptBlockRegex;
 
-    [GeneratedRegex(@"<style\b.*?</style\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase)]
-    private static partial Regex StyleBlock();
+    private static readonly Regex StyleBlockRegex = new(@"<style\b.*?</style\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+    private static Regex StyleBlock() => StyleBlockRegex;
 
     // line-ending tags that become real newlines: void breaks like <br> and the closing tags of block
     // elements; for <li> the opening tag starts a new line
-    [GeneratedRegex(@"<(?:br\s*/?|li\b[^>]*|/(?:p|div|ul|ol|tr|table|h[1-6]|blockquote|pre|section|article|header|footer))\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase)]
-    private static partial Regex LineBreakTags();
+    private static readonly Regex LineBreakTagsRegex = new(@"<(?:br\s*/?|li\b[^>]*|/(?:p|div|ul|ol|tr|table|h[1-6]|blockquote|pre|section|article|header|footer))\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+    private static Regex LineBreakTags() => LineBreakTagsRegex;
 
-    [GeneratedRegex(@"<[^>]*>", RegexOptions.Singleline | RegexOptions.IgnoreCase)]
-    private static partial Regex AnyTag();
+    private static readonly Regex AnyTagRegex = new(@"<[^>]*>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+    private static Regex AnyTag() => AnyTagRegex;
 
-    [GeneratedRegex("[ \\t\\r\\n\\f]+")]
-    private static partial Regex SourceWhitespace();
+    private static readonly Regex SourceWhitespaceRegex = new("[ \\t\\r\\n\\f]+");
+    private static Regex SourceWhitespace() => SourceWhitespaceRegex;
 
-    [GeneratedRegex("\\n{3,}")]
-    private static partial Regex ExcessBlankLines();
+    private static readonly Regex ExcessBlankLinesRegex = new("\\n{3,}");
+    private static Regex ExcessBlankLines() => ExcessBlankLinesRegex;
 
     // starts (after optional whitespace) with the opening tag of a document- or block-level element
     // or a common inline element used in expansions
-    [GeneratedRegex(@"^\s*<(?:!doctype\b|html\b|head\b|body\b|meta\b|p\b|div\b|span\b|h[1-6]\b|ul\b|ol\b|li\b|table\b|b\b|i\b|u\b|a\b|br\b|strong\b|em\b)", RegexOptions.Singleline | RegexOptions.IgnoreCase)]
-    private static partial Regex FirstTag();
+    private static readonly Regex FirstTagRegex = new(@"^\s*<(?:!doctype\b|html\b|head\b|body\b|meta\b|p\b|div\b|span\b|h[1-6]\b|ul\b|ol\b|li\b|table\b|b\b|i\b|u\b|a\b|br\b|strong\b|em\b)", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+    private static Regex FirstTag() => FirstTagRegex;
 }

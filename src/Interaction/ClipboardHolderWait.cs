@@ -44,7 +44,7 @@ public static class ClipboardHolderWait
         var sw = Stopwatch.StartNew();
         return WaitUntilFree(
             // A clipboard held open by a window of this process is not waited for.
-            () => { var h = WindowsNative.GetOpenClipboardWindow(); return h != nint.Zero && IsOwnProcessWindow(h) ? 0 : h; },
+            () => { var h = WindowsNative.GetOpenClipboardWindow(); return h != IntPtr.Zero && IsOwnProcessWindow(h) ? 0 : h; },
             () => sw.ElapsedMilliseconds,
             elapsedMillis =>
             {
@@ -99,7 +99,7 @@ public static class ClipboardHolderWait
         out int waitedMillis,
         out nint holder)
     {
-        holder = nint.Zero;
+        holder = IntPtr.Zero;
         waitedMillis = 0;
         // A zero or negative budget skips the check entirely and reports the clipboard as free.
         if (maxMillis <= 0)
@@ -115,7 +115,7 @@ public static class ClipboardHolderWait
             waitedMillis = (int)(now - start);
 
             holder = openClipboardWindow();
-            if (holder == nint.Zero)
+            if (holder == IntPtr.Zero)
             {
                 if (quietStart < 0)
                     quietStart = now;

@@ -265,7 +265,7 @@ internal static class KeyboardSender
             // There is no pause before the first segment, so the pause only ever separates one
             // segment from the one before it.
             if (start > 0) WaitMillis(AstralCharPauseMs);
-            allSucceeded &= SendInput(inputs[start..end], waitBetweenEvents);
+            allSucceeded &= SendInput(inputs.AsSpan(start, end - start).ToArray(), waitBetweenEvents);
             start = end;
         }
 

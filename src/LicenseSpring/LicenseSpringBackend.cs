@@ -313,6 +313,23 @@ public sealed class LicenseSpringBackend : ILicenseBackend
 
         public bool IsStatusExpired() => Guard(() => license.Status().IsExpired());
 
+        public bool IsTrial() => Guard(() => license.IsTrial());
+
+        public bool IsExpired() => Guard(() => license.IsExpired());
+
+        public bool IsValid() => Guard(() => license.IsValid());
+
+        public int DaysPassedSinceLastCheck() => Guard(() => license.DaysPassedSinceLastCheck());
+
+        public string OrderStoreId() => Guard(() => license.OrderStoreId());
+
+        public string Metadata() => Guard(() => license.Metadata());
+
+        /// <summary>The licence user's login (e-mail).</summary>
+        public string User() => Guard(() => license.Id().User);
+
+        public void LocalCheck() => Guard(() => license.LocalCheck());
+
         /// <summary>
         /// AsUtc also stamps the Utc kind on values the SDK returns as Unspecified. For example, an
         /// Unspecified 10:00 becomes 10:00 UTC with no shift.

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using LicenseSpring;
 using TypinatorExpansion.Licensing;
 

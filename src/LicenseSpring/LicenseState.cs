@@ -19,5 +19,10 @@ namespace TypinatorExpansion.LicenseSpring
         CheckError,
         WrongFeature, 
         UpdateRequired,
+        LoginFailedTooManyTimes,
+        DeviceNotFound,
+        ClockTampered,
+        NoLicense,
+        CorruptedLicense,
     }
 }

@@ -1196,8 +1196,8 @@ public class CymedorLicense : IDisposable
                     // The comparison is exact and ordinal, so "2.5" does not match "2.5.1".
                     var fieldVersion = field.Name.Substring(KillSwitchPrefix.Length).Replace("_", ".");
                     if (string.Equals(fieldVersion, version, StringComparison.Ordinal)
-                        && DateOnly.TryParseExact(field.Value, KillSwitchDateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
-                        && date < DateOnly.FromDateTime(DateTime.UtcNow))
+                        && DateTime.TryParseExact(field.Value, KillSwitchDateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
+                        && date < DateTime.UtcNow.Date)
                     {
                         log.Warn("Kill switch active for version {}: forced update since {}", version, field.Value);
                         return true;

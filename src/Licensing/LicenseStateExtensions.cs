@@ -1,3 +1,5 @@
+using TypinatorExpansion.LicenseSpring;
+
 namespace TypinatorExpansion.Licensing
 {
     /// <summary>
@@ -28,6 +30,7 @@ namespace TypinatorExpansion.Licensing
                 LicenseState.DeviceNotFound => "deviceNotFound",
                 LicenseState.ClockTampered => "clockTampered",
                 LicenseState.NoLicense => "noLicense",
+                LicenseState.CorruptedLicense => "corruptedLicense",
                 _ => throw new System.ArgumentOutOfRangeException(nameof(state), state, "Unknown LicenseState")
             };
         }

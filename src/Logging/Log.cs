@@ -9,7 +9,7 @@ using NLog;
 using NLog.Config;
 using NLog.Targets;
 using NLog.Targets.Wrappers;
-using TypinatorExpansion.Interaction.InterceptKeys;
+using static TypinatorExpansion.Interaction.InterceptKeys;
 using TypinatorWrapper.Core.Utils;
 using LogManager = NLog.LogManager;
 
@@ -217,7 +217,7 @@ public class Log
 
         LoggingConfiguration configuration = LogManager.Configuration ?? new LoggingConfiguration();
         // Checking by name keeps repeated calls from adding a second console rule.
-        if (configuration.FindTargetByName("console") == null)
+        if (configuration.FindTargetByName("console-async") == null)
         {
             var consoleTarget = new ConsoleTarget("console")
             {

@@ -42,6 +42,7 @@ public class LogMessage
     {
         Timestamp = DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss.ffffff", CultureInfo.InvariantCulture),
         Level = level,
+        Source = SanitizeSource(source),
         Message = message,
         ThreadId = Environment.CurrentManagedThreadId
     };

@@ -142,7 +142,7 @@ public static class CertificatePinning {
     /// <param name="webView">The initialised <see cref="CoreWebView2"/>.</param>
     /// <exception cref="ArgumentNullException">Thrown if <paramref name="webView"/> is null.</exception>
     public static void EnforcePinningInWebView(CoreWebView2 webView) {
-        ArgumentNullException.ThrowIfNull(webView);
+        if (webView is null) throw new ArgumentNullException(nameof(webView));
         var pinned = SnapshotPinnedHostsArray();
         if (pinned.Length == 0) return;
         foreach (var host in pinned) webView.AddWebResourceRequestedFilter($"https://{host}/*", CoreWebView2WebResourceContext.All);
@@ -302,9 +302,10 @@ public static class CertificatePinning {
     /// </summary>
     private static string? IssuerOrganization(X509Certificate2 cert) {
         try {
-            foreach (var rdn in cert.IssuerName.EnumerateRelativeDistinguishedNames(reversed: true)) {
-                if (rdn.HasMultipleElements) continue;
-                if (rdn.GetSingleElementType()?.Value == "2.5.4.10") return rdn.GetSingleElementValue();
+            // One RDN per line; a multi-valued RDN ("A=x + B=y") is skipped.
+            foreach (var rdn in cert.IssuerName.Format(true).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)) {
+                if (rdn.Contains(" + ")) continue;
+                if (rdn.StartsWith("O=", StringComparison.Ordinal)) return rdn.Substring(2).Trim('"');
             }
         } catch (Exception ex) {
             log.Warn("Failed to parse Issuer DN '{}' for {}: {}", cert.Issuer, cert.Subject, ex.Message);
@@ -338,6 +339,18 @@ public static class CertificatePinning {
     }
 
     // SPKI SHA-256: Base64 of the SHA-256 hash of the DER-encoded SubjectPublicKeyInfo.
-    private static string ComputeSpkiSha256Base64(X509Certificate2 cert) => Convert.ToBase64String(SHA256.HashData(cert.PublicKey.ExportSubjectPublicKeyInfo()));
+    private static string ComputeSpkiSha256Base64(X509Certificate2 cert) => Convert.ToBase64String(SHA256.HashData(ExportSubjectPublicKeyInfo(cert.PublicKey)));
+
+    // DER SubjectPublicKeyInfo: SEQUENCE { SEQUENCE { algorithm OID, parameters }, BIT STRING key }.
+    private static byte[] ExportSubjectPublicKeyInfo(PublicKey key) =>
+        Der(0x30, Der(0x30, CryptoConfig.EncodeOID(key.Oid.Value).Concat(key.EncodedParameters?.RawData ?? []).ToArray())
+            .Concat(Der(0x03, new byte[] { 0 }.Concat(key.EncodedKeyValue.RawData).ToArray())).ToArray());
+
+    private static byte[] Der(byte tag, byte[] content) {
+        var length = content.Length < 0x80 ? new[] { (byte)content.Length }
+            : content.Length < 0x100 ? new byte[] { 0x81, (byte)content.Length }
+            : new byte[] { 0x82, (byte)(content.Length >> 8), (byte)content.Length };
+        return new[] { tag }.Concat(length).Concat(content).ToArray();
+    }
     #endregion
 }

@@ -64,6 +64,12 @@ namespace TypinatorExpansion.OfficeAutomation
             return clsid;
         }
 
+        // Null when the ProgID is not registered, as on Windows; Mono throws here instead.
+        protected static Type TypeFromProgId(string progId)
+        {
+            try { return Type.GetTypeFromProgID(progId); } catch (NotImplementedException) { return null; }
+        }
+
 
         protected virtual object GetSelection()
         {
@@ -1059,7 +1065,12 @@ namespace TypinatorExpansion.OfficeAutomation
             {
                 return action();
             }
+            return InvokeOnDispatcher(dispatcher, action, what);
+        }
 
+        // Kept apart so that the inline path runs where the runtime lacks the generic dispatcher members (Mono).
+        private static bool InvokeOnDispatcher(Dispatcher dispatcher, Func<bool> action, string what)
+        {
             // Checked before posting so nothing is queued behind a target that has stopped
             // responding.
             if (IsTargetHung(what))

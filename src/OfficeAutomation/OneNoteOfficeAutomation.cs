@@ -19,7 +19,7 @@ namespace TypinatorExpansion.OfficeAutomation
         /// GetActiveOfficeApplication returns null.
         /// </summary>
         private static readonly Guid OneNoteClsid = ClsidFromProgId(Progid);
-        private static readonly Type OneNoteAppType = Type.GetTypeFromProgID(Progid);
+        private static readonly Type OneNoteAppType = TypeFromProgId(Progid);
 
         // Schema 2013 namespace used for the inserted page fragment
         private const string OneNoteNamespace = "http://schemas.microsoft.com/office/onenote/2013/onenote";

@@ -38,7 +38,7 @@ namespace TypinatorExpansion.OfficeAutomation
         /// <summary>
         /// Null when the ProgId is not registered, which is why AppType is nullable.
         /// </summary>
-        private static readonly Type? OutlookAppType = Type.GetTypeFromProgID(Progid);
+        private static readonly Type? OutlookAppType = TypeFromProgId(Progid);
 
         /// <summary>
         /// the GUID of Outlook.Application

@@ -23,7 +23,7 @@ namespace TypinatorExpansion.OfficeAutomation
 
         private const string Progid = "PowerPoint.Application";
         private static readonly Guid PowerpointClsid = ClsidFromProgId(Progid);
-        private static readonly Type? PowerpointAppType = Type.GetTypeFromProgID(Progid);
+        private static readonly Type? PowerpointAppType = TypeFromProgId(Progid);
 
         /// <summary>
         /// Member names for the late-bound InvokeMember calls in GetSelection.

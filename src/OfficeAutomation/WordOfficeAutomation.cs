@@ -35,7 +35,7 @@ namespace TypinatorExpansion.OfficeAutomation
 
         private const string Progid = "Word.Application";
         private static readonly Guid WordClsid = ClsidFromProgId(Progid);
-        private static readonly Type? WordAppType = Type.GetTypeFromProgID(Progid);
+        private static readonly Type? WordAppType = TypeFromProgId(Progid);
 
         /// <summary>
         /// the GUID of Word.Application

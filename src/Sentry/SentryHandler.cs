@@ -102,10 +102,10 @@ public class SentryHandler
     {
         // Atomically read the report and up-to-date with the cache-check logic – avoid lock, single warmer, no cache-stampede
         string cached = Volatile.Read(ref _cachedReport);
-        // TickCount64 is monotonic milliseconds since boot, so wall-clock changes don't affect the
+        // The Stopwatch timestamp in ms is monotonic, so wall-clock changes don't affect the
         // TTL. For example, cached at 10000 and read at 14999 is a hit; read at 15000 refreshes.
         if (cached != null
-            && Environment.TickCount64 - Volatile.Read(ref _cachedReportTimestampMs) < ReportCacheTtlMs)
+            && System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000) - Volatile.Read(ref _cachedReportTimestampMs) < ReportCacheTtlMs)
         {
             return cached;
         }
@@ -157,7 +157,7 @@ public class SentryHandler
                 // The timestamp is written before the report. A reader that sees the new report
                 // therefore sees a fresh time; a reader that sees the old report with a new time
                 // only skips one refresh.
-                Volatile.Write(ref _cachedReportTimestampMs, Environment.TickCount64);
+                Volatile.Write(ref _cachedReportTimestampMs, System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000));
                 Volatile.Write(ref _cachedReport, report);
             }
             return report;
@@ -291,7 +291,9 @@ public class SentryHandler
             SentryFileDiagnosticLogger.TryConfigure(o);
 
             // Disable the Sentry support for WinUI unhandled exceptions. We process them in our App class
+#if NET8_0_OR_GREATER
             o.DisableWinUiUnhandledExceptionIntegration();
+#endif
 
             // Scrub profile paths from each breadcrumb before it's transmitted
             o.SetBeforeBreadcrumb(breadcrumb => SentryRedaction.RedactBreadcrumb(breadcrumb));
@@ -481,7 +483,7 @@ public class SentryHandler
         }
         SentrySdk.CaptureMessage(message, scope =>
         {
-            AttachDiagnosticReport(scope);
+            AttachDiagnosticReport(scope, cachedReportOnly: false);
             configureScope(scope);
         });
         SentrySdk.FlushAsync();

@@ -1,5 +1,6 @@
 using Sentry;
 using Sentry.Protocol;
+using System.Text.RegularExpressions;
 
 namespace TypinatorExpansion.Sentry;
 
@@ -59,7 +60,7 @@ public static class SentryRedaction
 
         // Case-insensitive matching, because Windows paths are case-insensitive and text may carry
         // a different casing of the same profile.
-        var redacted = text.Replace(userProfile, ProfilePlaceholder, StringComparison.OrdinalIgnoreCase);
+        var redacted = Regex.Replace(text, Regex.Escape(userProfile), ProfilePlaceholder, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         // Some libraries escape JSON strings. Windows profile values can therefore appear
         // with slash separators or doubled backslashes in parsed exception text. Replace
@@ -68,8 +69,8 @@ public static class SentryRedaction
         {
             // The forward-slash and doubled-backslash forms are only derived when the profile
             // contains a backslash; other profile values get the single plain replace.
-            redacted = redacted.Replace(userProfile.Replace('\\', '/'), ProfilePlaceholder, StringComparison.OrdinalIgnoreCase);
-            redacted = redacted.Replace(userProfile.Replace("\\", "\\\\"), ProfilePlaceholder, StringComparison.OrdinalIgnoreCase);
+            redacted = Regex.Replace(redacted, Regex.Escape(userProfile.Replace('\\', '/')), ProfilePlaceholder, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            redacted = Regex.Replace(redacted, Regex.Escape(userProfile.Replace("\\", "\\\\")), ProfilePlaceholder, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
         return redacted;
     }
@@ -235,7 +236,7 @@ public static class SentryRedaction
                     {
                         // The copy is made lazily on the first changed value, so untouched
                         // breadcrumbs allocate nothing.
-                        scrubbedData ??= new Dictionary<string, string>(data);
+                        scrubbedData ??= data.ToDictionary(pair => pair.Key, pair => pair.Value);
                         scrubbedData[kvp.Key] = scrubbed;
                     }
                 }
