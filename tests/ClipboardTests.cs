@@ -30,21 +30,6 @@ public class ClipboardTests : IDisposable
         Desktop.Reset();
     }
 
-    /// <summary>Waits (bounded) until no expansion, worker item, queued key or desktop input is left.</summary>
-    private static void Settle()
-    {
-        var watch = Stopwatch.StartNew();
-        do
-        {
-            Desktop.WaitIdle();
-            if (!ExpansionConfig.IsExpanding && !ExpansionWorker.HasQueuedWork && BlockedKeyQueue.PendingCount == 0)
-                break;
-            Thread.Sleep(10);
-        } while (watch.ElapsedMilliseconds < 5000);
-
-        Desktop.WaitIdle();
-    }
-
     /// <summary>Waits (bounded) until the clipboard holds the text again; returns what it holds.</summary>
     private static string? WaitForClipboard(string expected)
     {
@@ -64,7 +49,7 @@ public class ClipboardTests : IDisposable
         uint sequenceBefore = WindowsNative.GetClipboardSequenceNumber();
 
         Assert.True(core.Expand("see xlong"));
-        Settle();
+        TestCore.Settle();
 
         Assert.Equal("see " + text, Desktop.Field);
         // Written by the paste and by the restore.
@@ -80,7 +65,7 @@ public class ClipboardTests : IDisposable
         Desktop.SetField("xhtml");
 
         Assert.True(core.Expand("xhtml"));
-        Settle();
+        TestCore.Settle();
 
         Assert.Equal("Hello bold world", Desktop.Field.TrimEnd('\r', '\n'));
         Assert.Equal("before", WaitForClipboard("before"));
@@ -93,7 +78,7 @@ public class ClipboardTests : IDisposable
         Desktop.SetField("xrtf");
 
         Assert.True(core.Expand("xrtf"));
-        Settle();
+        TestCore.Settle();
 
         Assert.Equal("Rich text here", Desktop.Field.TrimEnd('\r', '\n'));
     }
@@ -107,7 +92,7 @@ public class ClipboardTests : IDisposable
         Desktop.SetField("to xp");
 
         Assert.True(core.Expand("to xp"));
-        Settle();
+        TestCore.Settle();
 
         Assert.Equal("to Dear Ann", Desktop.Field);
         Assert.Equal("Ann", Desktop.ClipboardText);
@@ -135,7 +120,7 @@ public class ClipboardTests : IDisposable
         {
             Assert.True(opened.Wait(2000));
             Assert.True(core.Expand("xbusy"));
-            Settle();
+            TestCore.Settle();
         }
         finally
         {

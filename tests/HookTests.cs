@@ -49,24 +49,8 @@ public class HookTests : IDisposable
     static string Type(string text)
     {
         Desktop.Type(text);
-        Settle();
+        TestCore.Settle();
         return Desktop.Field;
-    }
-
-    static void Settle()
-    {
-        var watch = Stopwatch.StartNew();
-        do
-        {
-            Desktop.WaitIdle();
-            // The worker runs one item at a time: this one ends after the expansion and its replay.
-            ExpansionWorker.InvokeAsync(() => { }).Task.Wait(5000);
-            if (!ExpansionConfig.IsExpanding && !ExpansionWorker.HasQueuedWork && BlockedKeyQueue.PendingCount == 0)
-                break;
-            Thread.Sleep(10);
-        } while (watch.ElapsedMilliseconds < 5000);
-
-        Desktop.WaitIdle();
     }
 
     static void Press(int virtualKey)
@@ -99,7 +83,7 @@ public class HookTests : IDisposable
     public void WithATrayIconAndNoValidLicenceTypingStaysAsTyped()
     {
         ExpansionConfig.PublishLicenseValidity(false);
-        ExpansionConfig.Init(null!, new Tray());
+        ExpansionConfig.Init(null!, new TestTray());
         try
         {
             Assert.True(ExpansionConfig.BlockExpansions);
@@ -155,20 +139,5 @@ public class HookTests : IDisposable
 
         ExpansionConfig.MaxInputTextLength = 3;
         Assert.Equal("see teh see the ", Type("see teh "));
-    }
-
-    sealed class Tray : IUpdateTrayIcon
-    {
-        public void UpdateTrayIcon() { }
-        public void OnLicenseStateChanged(LicenseState state) { }
-        public void ShowNotification(string message, int timeout, ToolTipIcon icon) { }
-        public void NotifyImageExpansionIsNotSupported() { }
-        public void NotifyUnsupportedExpansionType(string expansionType) { }
-        public void NotifyClipboardUnavailable() { }
-        public void NotifyExpansionFailed() { }
-        public bool IsContextMenuOpen() => false;
-        public bool IsSearchWindowOpen() => false;
-        public void CloseContextMenu() { }
-        public bool IsTypinatorHotkeyPressed(int virtualKeyCode, InterceptKeys.KeyEvent keyEvent) => false;
     }
 }

@@ -30,26 +30,11 @@ public class LicensingTests
         }
     }
 
-    private sealed class Tray : IUpdateTrayIcon
-    {
-        public void UpdateTrayIcon() { }
-        public void OnLicenseStateChanged(LicenseState state) { }
-        public void ShowNotification(string message, int timeout, ToolTipIcon icon) { }
-        public void NotifyImageExpansionIsNotSupported() { }
-        public void NotifyUnsupportedExpansionType(string expansionType) { }
-        public void NotifyClipboardUnavailable() { }
-        public void NotifyExpansionFailed() { }
-        public bool IsContextMenuOpen() => false;
-        public bool IsSearchWindowOpen() => false;
-        public void CloseContextMenu() { }
-        public bool IsTypinatorHotkeyPressed(int virtualKeyCode, InterceptKeys.KeyEvent keyEvent) => false;
-    }
-
     [Fact]
     public void Initialize_without_licence_ends_not_registered_and_blocks_expansions()
     {
         using var scope = new LicenseScope();
-        var tray = new Tray();
+        var tray = new TestTray();
         using var license = new CymedorLicense(tray);
         ExpansionConfig.PublishLicenseValidity(true);
 
@@ -68,7 +53,7 @@ public class LicensingTests
     public void Login_is_refused_with_its_error_code_and_an_empty_email_is_refused_as_missing()
     {
         using var scope = new LicenseScope();
-        using var license = new CymedorLicense(new Tray());
+        using var license = new CymedorLicense(new TestTray());
         license.Initialize();
 
         Assert.Equal(LicenseState.LoginFailed, license.LoginState("user@example.com", "secret"));
@@ -84,7 +69,7 @@ public class LicensingTests
     public void Trial_request_is_not_available()
     {
         using var scope = new LicenseScope();
-        using var license = new CymedorLicense(new Tray());
+        using var license = new CymedorLicense(new TestTray());
         license.Initialize();
 
         var result = license.RequestTrial("user@example.com");
@@ -120,7 +105,7 @@ public class LicensingTests
     public void Order_id_file_is_read_trimmed_blank_counts_as_absent_and_logout_removes_the_local_state()
     {
         using var scope = new LicenseScope();
-        using var license = new CymedorLicense(new Tray());
+        using var license = new CymedorLicense(new TestTray());
         license.Initialize();
         var orderFile = Path.Combine(scope.LicenseDir, "OrderStoreId.key");
         var lastCheckFile = Path.Combine(scope.LicenseDir, "LastOnlineCheck.key");
@@ -147,7 +132,7 @@ public class LicensingTests
         {
             Handle = { LocalCheckError = new LicenseBackendException(LicenseFailureKind.Disabled, "License file is disabled") }
         };
-        using var license = new CymedorLicense(new Tray(), backend);
+        using var license = new CymedorLicense(new TestTray(), backend);
         license.Initialize();
 
         Assert.Equal(LicenseState.CorruptedLicense, license.CurrentState());
@@ -166,7 +151,7 @@ public class LicensingTests
         {
             Handle = { DaysSinceCheck = daysSinceCheck, CheckError = new LicenseBackendException(LicenseFailureKind.Network, "offline") }
         };
-        using var license = new CymedorLicense(new Tray(), backend);
+        using var license = new CymedorLicense(new TestTray(), backend);
         license.Initialize();
 
         Assert.Equal(expected, license.RefreshState(forceOnlineCheck: true));

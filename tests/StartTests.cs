@@ -84,13 +84,13 @@ public class StartTests
         {
             Desktop.Type("sig ");
             Answer("Bob");
-            Settle();
+            TestCore.Settle();
             Assert.Equal("Hello Bob! ", Desktop.Field);
 
             Desktop.SetField("");
             Desktop.Type("sig ");
             Answer(null);
-            Settle();
+            TestCore.Settle();
             // The abbreviation's last key started the expansion and was swallowed; nothing is expanded.
             Assert.DoesNotContain("Hello", Desktop.Field);
             Assert.StartsWith("si", Desktop.Field);
@@ -128,20 +128,5 @@ public class StartTests
             dialog.Controls.Find("name", true)[0].Text = value;
             ((Button)dialog.AcceptButton).PerformClick();
         }));
-    }
-
-    static void Settle()
-    {
-        var watch = Stopwatch.StartNew();
-        do
-        {
-            Desktop.WaitIdle();
-            if (!ExpansionConfig.IsExpanding && !ExpansionWorker.HasQueuedWork && BlockedKeyQueue.PendingCount == 0 &&
-                !ExpansionConfig.IsInputVariablesWindowOpen)
-                break;
-            Thread.Sleep(10);
-        } while (watch.ElapsedMilliseconds < 5000);
-
-        Desktop.WaitIdle();
     }
 }

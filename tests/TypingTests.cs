@@ -17,21 +17,6 @@ public class TypingTests : IDisposable
 
     public void Dispose() => Desktop.Reset();
 
-    /// <summary>Waits (bounded) until no expansion, worker item, queued key or desktop input is left.</summary>
-    static void Settle()
-    {
-        var watch = Stopwatch.StartNew();
-        do
-        {
-            Desktop.WaitIdle();
-            if (!ExpansionConfig.IsExpanding && !ExpansionWorker.HasQueuedWork && BlockedKeyQueue.PendingCount == 0)
-                break;
-            Thread.Sleep(10);
-        } while (watch.ElapsedMilliseconds < 5000);
-
-        Desktop.WaitIdle();
-    }
-
     [Fact]
     public void TypedAbbreviationIsReplacedByItsText()
     {
@@ -39,7 +24,7 @@ public class TypingTests : IDisposable
         Desktop.SetField("see teh");
 
         Assert.True(core.Expand("see teh"));
-        Settle();
+        TestCore.Settle();
 
         Assert.Equal("see the", Desktop.Field);
         Assert.Equal(7, Desktop.Caret);
@@ -53,7 +38,7 @@ public class TypingTests : IDisposable
         Desktop.SetField("see te");
 
         var decision = core.Manager.DoExpansion(new ExpansionRequest("see teh", true, TriggerChars: "h"));
-        Settle();
+        TestCore.Settle();
 
         Assert.True(decision.SwallowTrigger);
         Assert.Equal("see the", Desktop.Field);
@@ -66,7 +51,7 @@ public class TypingTests : IDisposable
         Desktop.SetField("x kd");
 
         Assert.True(core.Expand("x kd"));
-        Settle();
+        TestCore.Settle();
 
         // {left} goes back over the 2, so 3 and 4 land before it.
         Assert.Equal("x 1\t342", Desktop.Field);
@@ -79,7 +64,7 @@ public class TypingTests : IDisposable
         Desktop.SetField("a hw");
 
         Assert.True(core.Expand("a hw"));
-        Settle();
+        TestCore.Settle();
 
         Assert.Equal("a Hello world", Desktop.Field);
         Assert.Equal("a Hello ".Length, Desktop.Caret);
@@ -102,7 +87,7 @@ public class TypingTests : IDisposable
                 Thread.Sleep(5);
             Assert.Equal("see A", Desktop.Field);
             Desktop.Type("x");
-            Settle();
+            TestCore.Settle();
 
             Assert.Equal("see ABx", Desktop.Field);
         }
@@ -125,7 +110,7 @@ public class TypingTests : IDisposable
         try
         {
             core.Manager.ExpandRule(rule.Id);
-            Settle();
+            TestCore.Settle();
 
             Assert.Equal("atheb", Desktop.Field);
             Assert.Equal(4, Desktop.Caret);
@@ -147,13 +132,13 @@ public class TypingTests : IDisposable
             // The typed text replaces the selected abbreviation.
             Desktop.SetField("see teh");
             Assert.True(core.Expand("see teh"));
-            Settle();
+            TestCore.Settle();
             Assert.Equal("see the", Desktop.Field);
 
             // {left} first would only collapse a selection: the abbreviation is erased by backspaces instead.
             Desktop.SetField("a kl");
             Assert.True(core.Expand("a kl"));
-            Settle();
+            TestCore.Settle();
             Assert.Equal("aX ", Desktop.Field);
         }
         finally

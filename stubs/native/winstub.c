@@ -7,9 +7,11 @@
  * newest hook first, waiting up to HOOK_TIMEOUT_MS, after which the hook is removed, as on Windows 7 and later) and,
  * unless a hook returned non-zero, updates the key state and applies the key to the field. CallNextHookEx returns 0:
  * the input thread itself then calls the next hook. With no hook and nothing queued, events are applied at once on
- * the caller's thread. SendInput does not wait for the hooks (a hook may send input from its own callback); a user's
- * keystroke is followed by a wait until it, and the input the hooks sent in answer, have been handled (a person
- * types slower than that). Ctrl+V and WM_PASTE insert the clipboard's CF_UNICODETEXT. The keyboard layout is US.
+ * the caller's thread. As on Windows, SendInput returns once its events have been through the hooks (meanwhile it
+ * serves the calling thread's own hooks); called from a hook callback it does not wait (Windows would call the hooks
+ * recursively). A user's keystroke is followed by a wait until it, and the input the hooks sent in answer, have been
+ * handled (a person types slower than that). Ctrl+V and WM_PASTE insert the clipboard's CF_UNICODETEXT. The keyboard
+ * layout is US.
  * WINSTUB_STDIN=1: once a hook is installed, standard input is typed line by line as by a user (a line's characters
  * only, the line end is not typed); after each line the field is written to standard output once it stops changing.
  */
@@ -415,6 +417,8 @@ static hook_t hooks[64]; static int nhooks; static uintptr_t next_hook = 0x50001
 static pthread_key_t tq_key; static pthread_once_t tq_once = PTHREAD_ONCE_INIT;
 
 static kev_t *queue; static int qhead, qlen, qcap; static int rit_busy, rit_started; static unsigned long generation;
+static unsigned long q_in, q_done;   /* events queued / taken from the queue and handled (or dropped) */
+static __thread int in_hook;         /* this thread is inside a hook callback */
 
 static void remove_hook_at(int i) { memmove(&hooks[i], &hooks[i + 1], sizeof(hook_t) * (size_t)(nhooks - i - 1)); nhooks--; }
 static void release_req(hookreq_t *r) { if (--r->refs == 0) free(r); }
@@ -446,7 +450,9 @@ static void serve_hooks(tq_t *t) {
         hookreq_t *r = t->req; t->req = NULL;
         pthread_mutex_unlock(&mu);
         KBDLLHOOKSTRUCT_T kb = r->kb;
+        in_hook++;
         intptr_t res = r->fn(0, r->wparam, (intptr_t)&kb);
+        in_hook--;
         pthread_mutex_lock(&mu);
         r->result = res; r->done = 1; release_req(r);
         pthread_cond_broadcast(&cv_idle);
@@ -472,6 +478,7 @@ static int run_hooks(const kev_t *e) {
         r->kb.vkCode = e->vk; r->kb.scanCode = e->scan; r->kb.flags = flags; r->kb.time = e->time; r->kb.extra = e->extra;
         t->req = r;
         pthread_cond_broadcast(&t->cv);
+        pthread_cond_broadcast(&cv_idle);   /* the hook's thread may be waiting in SendInput */
         struct timespec dl; clock_gettime(CLOCK_REALTIME, &dl);
         dl.tv_sec += HOOK_TIMEOUT_MS / 1000; dl.tv_nsec += (HOOK_TIMEOUT_MS % 1000) * 1000000L;
         if (dl.tv_nsec >= 1000000000L) { dl.tv_sec++; dl.tv_nsec -= 1000000000L; }
@@ -500,6 +507,7 @@ static void *raw_input_thread(void *arg) {
         kev_t e = queue[qhead]; qhead = (qhead + 1) % qcap; qlen--;
         unsigned long gen = generation;
         if (run_hooks(&e) && gen == generation) apply_event(&e);
+        q_done++; pthread_cond_broadcast(&cv_idle);
     }
     return NULL;
 }
@@ -515,6 +523,7 @@ static void input(kev_t *evs, int n) {
         free(queue); queue = nq; qcap = ncap; qhead = 0;
     }
     for (int i = 0; i < n; i++) queue[(qhead + qlen++) % qcap] = evs[i];
+    q_in += (unsigned long)n;
     if (!rit_started) { pthread_t th; rit_started = 1; pthread_create(&th, NULL, raw_input_thread, NULL); pthread_detach(th); }
     rit_busy = 1;
     pthread_cond_signal(&cv_input);
@@ -531,7 +540,15 @@ uint32_t SendInput(uint32_t n, const INPUT_T *inputs, int cb) {
         evs[k].extra = ki->extra; evs[k].injected = 1; k++;
     }
     pthread_mutex_lock(&mu);
-    input(evs, k);   /* SendInput does not wait for the hooks: a hook may send input from its own callback */
+    input(evs, k);
+    if (!in_hook) {   /* waits (bounded) until its events have been through the hooks */
+        unsigned long last = q_in; tq_t *t = find_tq(my_tid());
+        struct timespec dl; clock_gettime(CLOCK_REALTIME, &dl); dl.tv_sec += HOOK_TIMEOUT_MS / 1000 + 1;
+        while (q_done < last) {
+            if (t) serve_hooks(t);
+            if (q_done < last && pthread_cond_timedwait(&cv_idle, &mu, &dl) == ETIMEDOUT) break;
+        }
+    }
     pthread_mutex_unlock(&mu);
     free(evs);
     return n;
@@ -791,7 +808,7 @@ int32_t GetActiveObject(const void *clsid, void *reserved, void **unk) {
 void winstub_reset(void) {
     pthread_mutex_lock(&mu);
     generation++;
-    qlen = 0; qhead = 0;
+    q_done += (unsigned long)qlen; qlen = 0; qhead = 0; pthread_cond_broadcast(&cv_idle);
     flen = fcaret = fanchor = 0; fversion++;
     clip_clear(); clip_open_tid = 0; clip_open_hwnd = 0; clip_owner = 0; clip_seq++;
     memset(kdown, 0, sizeof kdown); memset(ktoggle, 0, sizeof ktoggle);

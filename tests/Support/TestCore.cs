@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using TypinatorExpansion.CoreLib;
 using TypinatorExpansion.Expansion;
+using TypinatorExpansion.Interaction;
 using TypinatorExpansion.Utils;
 using TypinatorWrapper.Shared.Model;
 
@@ -75,6 +76,26 @@ public sealed class TestCore : IDisposable
             ExpansionType = mime,
             ExpansionEncoding = mime.StartsWith("text/", StringComparison.OrdinalIgnoreCase) ? "text" : "base64"
         };
+    }
+
+    /// <summary>
+    /// Waits (bounded) until the expansion, its replayed keys and the desktop's input queue are done.
+    /// </summary>
+    public static void Settle()
+    {
+        var watch = Stopwatch.StartNew();
+        do
+        {
+            Desktop.WaitIdle();
+            // The worker runs one item at a time: this one ends after the expansion and its replay.
+            ExpansionWorker.InvokeAsync(() => { }).Task.Wait(5000);
+            if (!ExpansionConfig.IsExpanding && !ExpansionWorker.HasQueuedWork && BlockedKeyQueue.PendingCount == 0 &&
+                !ExpansionConfig.IsInputVariablesWindowOpen)
+                break;
+            Thread.Sleep(10);
+        } while (watch.ElapsedMilliseconds < 5000);
+
+        Desktop.WaitIdle();
     }
 
     /// <summary>
