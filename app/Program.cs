@@ -95,6 +95,7 @@ public static class Program
         ExpansionConfig.DedicatedHookThread = true;
         ExpansionConfig.ResolveOnWorker = true;
         TypinatorInputListener.Start(core);
+        HotPathWarmup.Start();
 
         tray.OnLicenseStateChanged(license.CurrentState());
         return new RunningApp(tray, core, license, clipboard);
