@@ -55,6 +55,7 @@ public static class Program
 
         SentryHandler.InitSentry(StableUserId(), version, () =>
             $"version {version}, state {TypinatorStateHolder.State}, licence valid {ExpansionConfig.IsLicenseValid}, blocked {ExpansionConfig.BlockExpansions}");
+        CertificatePinning.Install();
         var previous = SessionSentinel.BeginSession(ExpansionConfig.LocalAppBasePath, version);
         if (previous != null)
         {
@@ -71,8 +72,6 @@ public static class Program
             if (crash != null)
                 SentryHandler.ReportPreviousSessionCrash(crash);
         }
-
-        CertificatePinning.Install();
 
         var tray = new TrayIcon();
         ExpansionConfig.Init(Dispatcher.CurrentDispatcher, tray);

@@ -110,10 +110,10 @@ public class ClipboardTests : IDisposable
         // Another window holds the clipboard open for longer than the write budget.
         var holder = new Thread(() =>
         {
-            WindowsNative.OpenClipboard(IntPtr.Zero);
+            Desktop.OpenClipboard(IntPtr.Zero);
             opened.Set();
             release.Wait(5000);
-            WindowsNative.CloseClipboard();
+            Desktop.CloseClipboard();
         }) { IsBackground = true };
         holder.Start();
         try

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
+using ExpanderApp;
 using TypinatorExpansion.Expansion;
 using TypinatorExpansion.Interaction;
 using TypinatorExpansion.Interfaces;
@@ -82,8 +83,9 @@ public class HookTests : IDisposable
     [Fact]
     public void WithATrayIconAndNoValidLicenceTypingStaysAsTyped()
     {
+        using var tray = new TrayIcon();
         ExpansionConfig.PublishLicenseValidity(false);
-        ExpansionConfig.Init(null!, new TestTray());
+        ExpansionConfig.Init(null!, tray);
         try
         {
             Assert.True(ExpansionConfig.BlockExpansions);

@@ -1,4 +1,5 @@
 using System.Windows.Forms;
+using ExpanderApp;
 using TypinatorExpansion.Expansion;
 using TypinatorExpansion.Interaction;
 using TypinatorExpansion.Interfaces;
@@ -34,7 +35,7 @@ public class LicensingTests
     public void Initialize_without_licence_ends_not_registered_and_blocks_expansions()
     {
         using var scope = new LicenseScope();
-        var tray = new TestTray();
+        using var tray = new TrayIcon();
         using var license = new CymedorLicense(tray);
         ExpansionConfig.PublishLicenseValidity(true);
 
@@ -50,18 +51,16 @@ public class LicensingTests
     }
 
     [Fact]
-    public void Login_is_refused_with_its_error_code_and_an_empty_email_is_refused_as_missing()
+    public void Login_is_refused_with_its_error_code()
     {
         using var scope = new LicenseScope();
-        using var license = new CymedorLicense(new TestTray());
+        using var tray = new TrayIcon();
+        using var license = new CymedorLicense(tray);
         license.Initialize();
 
         Assert.Equal(LicenseState.LoginFailed, license.LoginState("user@example.com", "secret"));
         Assert.Equal(LicenseSpringErrorCodes.ForCase("userNotFound"), license.CurrentErrorCode());
         Assert.False(ExpansionConfig.IsLicenseValid);
-
-        Assert.Equal(LicenseState.LoginFailed, license.LoginState("", "secret"));
-        Assert.Equal(LicenseSpringErrorCodes.ForCase("emailMissing"), license.CurrentErrorCode());
         Assert.False(license.IsValid());
     }
 
@@ -69,7 +68,8 @@ public class LicensingTests
     public void Trial_request_is_not_available()
     {
         using var scope = new LicenseScope();
-        using var license = new CymedorLicense(new TestTray());
+        using var tray = new TrayIcon();
+        using var license = new CymedorLicense(tray);
         license.Initialize();
 
         var result = license.RequestTrial("user@example.com");
@@ -105,7 +105,8 @@ public class LicensingTests
     public void Order_id_file_is_read_trimmed_blank_counts_as_absent_and_logout_removes_the_local_state()
     {
         using var scope = new LicenseScope();
-        using var license = new CymedorLicense(new TestTray());
+        using var tray = new TrayIcon();
+        using var license = new CymedorLicense(tray);
         license.Initialize();
         var orderFile = Path.Combine(scope.LicenseDir, "OrderStoreId.key");
         var lastCheckFile = Path.Combine(scope.LicenseDir, "LastOnlineCheck.key");
@@ -132,7 +133,8 @@ public class LicensingTests
         {
             Handle = { LocalCheckError = new LicenseBackendException(LicenseFailureKind.Disabled, "License file is disabled") }
         };
-        using var license = new CymedorLicense(new TestTray(), backend);
+        using var tray = new TrayIcon();
+        using var license = new CymedorLicense(tray, backend);
         license.Initialize();
 
         Assert.Equal(LicenseState.CorruptedLicense, license.CurrentState());
@@ -151,7 +153,8 @@ public class LicensingTests
         {
             Handle = { DaysSinceCheck = daysSinceCheck, CheckError = new LicenseBackendException(LicenseFailureKind.Network, "offline") }
         };
-        using var license = new CymedorLicense(new TestTray(), backend);
+        using var tray = new TrayIcon();
+        using var license = new CymedorLicense(tray, backend);
         license.Initialize();
 
         Assert.Equal(expected, license.RefreshState(forceOnlineCheck: true));

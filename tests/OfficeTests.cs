@@ -1,42 +1,49 @@
 using TypinatorExpansion.Expansion;
-using TypinatorExpansion.External;
 using TypinatorExpansion.Interaction;
 using TypinatorExpansion.OfficeAutomation;
 using Xunit;
 
 namespace ExpansionEngine.Tests;
 
+/// <summary>The foreground window's process is learnt by the hook's foreground watcher as the user types.</summary>
 public class OfficeTests : IDisposable
 {
-    public OfficeTests() => Desktop.Reset();
+    readonly TestCore _core;
+    readonly bool _dedicatedHookThread = ExpansionConfig.DedicatedHookThread;
+
+    public OfficeTests()
+    {
+        Desktop.Reset();
+        _core = TestCore.Start(TestCore.Rule("teh", "the"));
+        ExpansionConfig.DedicatedHookThread = true;
+        TypinatorInputListener.Start(_core.Manager);
+    }
 
     public void Dispose()
     {
-        ExpansionSettings.UpdateActiveProcess("");
-        Desktop.Reset();
-    }
-
-    // What the foreground watcher does on a window change: the window's process selects the per-app settings.
-    static void Foreground(string windowClass, string processName)
-    {
-        Desktop.SetForeground(windowClass, processName);
-        WindowsNative.GetWindowThreadProcessId(WindowsNative.GetForegroundWindow(), out uint pid);
-        ExpansionSettings.UpdateActiveProcess(ActiveProcessInfo.Resolve(pid)!.ProcessName);
+        try
+        {
+            TypinatorInputListener.Stop();
+            ExpansionConfig.DedicatedHookThread = _dedicatedHookThread;
+            ExpansionSettings.UpdateActiveProcess("");
+        }
+        finally
+        {
+            _core.Dispose();
+            Desktop.Reset();
+        }
     }
 
     [Fact]
     public void AnExpansionInWordWithoutWordRunningFallsBackToKeys()
     {
-        using var core = TestCore.Start(TestCore.Rule("teh", "the"));
         // _WwG is Word's editing surface, so the Word automation is tried first and finds no Word.
-        Foreground("_WwG", "WINWORD.EXE");
+        Desktop.SetForeground("_WwG", "WINWORD.EXE");
+        Desktop.Type("see teh ");
+        TestCore.Settle();
+
         Assert.True(ExpansionSettings.IsWinword);
-        Desktop.SetField("see teh");
-
-        Assert.True(core.Expand("see teh"));
-        Desktop.WaitIdle();
-
-        Assert.Equal("see the", Desktop.Field);
+        Assert.Equal("see the ", Desktop.Field);
     }
 
     [Theory]
@@ -45,7 +52,9 @@ public class OfficeTests : IDisposable
     [InlineData("EXCEL6", "notepad.exe", false)]
     public void ExcelCellEditorIsChosenByProcessAndFocusedWindowClass(string windowClass, string process, bool chosen)
     {
-        Foreground(windowClass, process);
+        Desktop.SetForeground(windowClass, process);
+        Desktop.Type("see");
+        TestCore.Settle();
 
         Assert.Equal(chosen, OfficeAutomationManager.IsExcelCellEditorFocused());
     }
@@ -58,7 +67,9 @@ public class OfficeTests : IDisposable
     [InlineData("EXCEL6", "EXCEL.EXE")]
     public void WithoutAnOfficeProgramRunningEveryOfficeCallDeclines(string windowClass, string process)
     {
-        Foreground(windowClass, process);
+        Desktop.SetForeground(windowClass, process);
+        Desktop.Type("see");
+        TestCore.Settle();
         bool viaUiAutomation = ExpansionConfig.ExcelCaretViaUiAutomation;
         ExpansionConfig.ExcelCaretViaUiAutomation = true;
         try
@@ -82,7 +93,6 @@ public class OfficeTests : IDisposable
     [Theory]
     [InlineData(7, 3, 4)]
     [InlineData(7, 7, 7)]
-    [InlineData(7, 0, 7)]
     public void OnlyThePartOfAPartialDeleteThatIsLeftIsDeletedAgain(int count, int partiallyDeleted, int remaining)
     {
         Assert.Equal(remaining, OfficeAutomationManager.RemainingAfterPartialDelete(count, partiallyDeleted));

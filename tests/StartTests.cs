@@ -25,6 +25,9 @@ public class StartTests
         var previousBase = ExpansionConfig.LocalAppBasePath;
         var previousVersion = CoreLibManager.AppVersion;
         var previousGlobalWait = ExpansionSettings.GlobalWait;
+        var previousRestoreClipboard = ExpansionConfig.RestoreClipboardHistoryAfterExpansion;
+        var previousDedicatedHookThread = ExpansionConfig.DedicatedHookThread;
+        var previousResolveOnWorker = ExpansionConfig.ResolveOnWorker;
         Desktop.Reset();
         var app = Program.Start(["--basedir=" + dir]);
         try
@@ -59,8 +62,9 @@ public class StartTests
         finally
         {
             app.Stop();
-            ExpansionConfig.DedicatedHookThread = false;
-            ExpansionConfig.ResolveOnWorker = false;
+            ExpansionConfig.RestoreClipboardHistoryAfterExpansion = previousRestoreClipboard;
+            ExpansionConfig.DedicatedHookThread = previousDedicatedHookThread;
+            ExpansionConfig.ResolveOnWorker = previousResolveOnWorker;
             ExpansionHandler.Init(null!);
             ExpansionConfig.LocalAppBasePath = previousBase!;
             CoreLibManager.AppVersion = previousVersion;

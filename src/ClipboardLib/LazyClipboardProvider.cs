@@ -75,7 +75,7 @@ public static class LazyClipboardProvider
             try
             {
                 object data = render();
-                // An empty conversion sets no data, as the direct package then leaves the format out.
+                // An empty conversion sets no data (the format is still offered, but empty).
                 if (data is not string s || s.Length > 0)
                 {
                     request.SetData(data);

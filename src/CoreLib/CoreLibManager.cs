@@ -156,7 +156,7 @@ public class CoreLibManager
 
     public void SetCoreBaseDirs(string localAppBasePath, bool forceSync, bool reset = false, bool syncModel = true)
     {
-        log.Info("Setting base dirs to core: local={} sync={}, sync-ro={}", localAppBasePath,
+        log.Info("Setting base dirs to core: local={} sync={}, sync-ro={}", ExpansionConfig.LocalAppBasePath,
             SyncFolderSettings.Describe(_syncFolders.ReadWrite),
             SyncFolderSettings.Describe(_syncFolders.ReadOnly));
         try

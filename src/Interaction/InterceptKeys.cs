@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using TypinatorExpansion.External;
 
 namespace TypinatorExpansion.Interaction;
 
@@ -55,7 +56,7 @@ public class InterceptKeys
 
     /// <summary>Installs the hook for the calling thread's message loop; returns its handle (0 on failure).</summary>
     public static IntPtr SetHook(LowLevelKeyboardProc proc) =>
-        SetWindowsHookEx(WH_KEYBOARD_LL, proc, GetModuleHandle(null), 0);
+        SetWindowsHookEx(WH_KEYBOARD_LL, proc, WindowsNative.GetModuleHandleW(null), 0);
 
     [DllImport("user32.dll", EntryPoint = "SetWindowsHookExW", SetLastError = true)]
     internal static extern IntPtr SetWindowsHookEx(int idHook, LowLevelKeyboardProc lpfn, IntPtr hMod, uint dwThreadId);
@@ -78,10 +79,4 @@ public class InterceptKeys
 
     [DllImport("user32.dll")]
     internal static extern IntPtr GetKeyboardLayout(uint idThread);
-
-    [DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode)]
-    internal static extern IntPtr GetModuleHandle(string? lpModuleName);
-
-    [DllImport("kernel32.dll")]
-    internal static extern uint GetCurrentThreadId();
 }

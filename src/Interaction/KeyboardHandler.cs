@@ -24,8 +24,8 @@ public static class KeyboardHandler
     public static void SendLeftKey(int count, bool withControl = false) =>
         KeyboardSender.SendLeftKey(count, Modifiers, withControl);
 
-    public static void SendRightKey(int count, bool withControl = false) =>
-        KeyboardSender.SendRightKey(count, Modifiers, withControl);
+    public static void SendRightKey(int count) =>
+        KeyboardSender.SendRightKey(count, Modifiers);
 
     public static void SendLineJumps(int count, int waitBetweenEvents = 0) =>
         KeyboardSender.SendLineJumps(count, Modifiers, waitBetweenEvents);

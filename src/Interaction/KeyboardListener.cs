@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using TypinatorExpansion.Expansion;
+using TypinatorExpansion.External;
 using TypinatorExpansion.Logging;
 using static TypinatorExpansion.Interaction.InterceptKeys;
 
@@ -29,8 +30,6 @@ public sealed class KeyboardListener : IDisposable
         _proc = HookCallback;
     }
 
-    public bool IsInstalled => _hook != IntPtr.Zero;
-
     public void Start()
     {
         if (!ExpansionConfig.DedicatedHookThread)
@@ -43,8 +42,14 @@ public sealed class KeyboardListener : IDisposable
         using var installed = new ManualResetEventSlim();
         _thread = new Thread(() =>
         {
-            Install();
-            installed.Set();
+            try
+            {
+                Install();
+            }
+            finally
+            {
+                installed.Set();
+            }
             RunMessageLoop();
         }) { IsBackground = true, Name = "KeyboardHook", Priority = ThreadPriority.Highest };
         _thread.Start();
@@ -54,7 +59,7 @@ public sealed class KeyboardListener : IDisposable
     void Install()
     {
         HookThread.Mark();
-        _nativeThreadId = GetCurrentThreadId();
+        _nativeThreadId = WindowsNative.GetCurrentThreadId();
         _hook = SetHook(_proc);
         if (_hook == IntPtr.Zero)
             log.Error("Could not install the keyboard hook (error {})", Marshal.GetLastWin32Error());

@@ -59,8 +59,9 @@ public static class TypinatorInputListener
             return false;
 
         // Our own output and replayed keys pass untracked; replayed text comes back through PendingBufferSeed.
+        // Keys injected by other programs count as typed.
         var core = _core;
-        if (key.IsInjected || core == null)
+        if ((key.IsInjected && KeyboardSender.IsSendingKeys) || core == null)
             return false;
 
         if (isDown)
@@ -166,6 +167,7 @@ public static class TypinatorInputListener
             return;
         _foreground = hwnd;
         ClearInput("foreground window changed");
+        PendingBufferSeed.Take();
 
         uint threadId = WindowsNative.GetWindowThreadProcessId(hwnd, out uint processId);
         _layout = GetKeyboardLayout(threadId);
@@ -183,11 +185,11 @@ public static class TypinatorInputListener
             return false;
         try
         {
-            if (!OpenProcessToken(process, TokenQuery, out var token))
+            if (!WindowsNative.OpenProcessToken(process, TokenQuery, out var token))
                 return false;
             try
             {
-                return GetTokenInformation(token, TokenElevation, out int elevated, sizeof(int), out _) && elevated != 0;
+                return WindowsNative.GetTokenInformation(token, TokenElevation, out int elevated, sizeof(int), out _) && elevated != 0;
             }
             finally
             {
@@ -199,11 +201,4 @@ public static class TypinatorInputListener
             WindowsNative.CloseHandle(process);
         }
     }
-
-    [DllImport("advapi32.dll")]
-    static extern bool OpenProcessToken(IntPtr processHandle, uint desiredAccess, out IntPtr tokenHandle);
-
-    [DllImport("advapi32.dll")]
-    static extern bool GetTokenInformation(IntPtr tokenHandle, int tokenInformationClass, out int tokenInformation,
-        int tokenInformationLength, out int returnLength);
 }

@@ -8,7 +8,6 @@ public enum KeyEvents
     ExtendedKey = 0x0001,
     KeyUp = 0x0002,
     Unicode = 0x0004,
-    ScanCode = 0x0008,
     ExtendedKeyDown = ExtendedKey | KeyDown,
     ExtendedKeyUp = ExtendedKey | KeyUp
 }

@@ -28,10 +28,12 @@ public class TypinatorCoreWrapper : ITypinatorCoreWrapper
     private string? _baseDir;
     private TypinatorModel _model = new();
     private Guid _hostId;
+    private DateTime _modelWriteTime;
 
     public int ApiVersion => 1;
     public bool IsInitialized => _baseDir != null;
-    public bool IsModelUpdateAvailable => false;
+    /// <summary>True when model.json was written by someone else since this core read or wrote it.</summary>
+    public bool IsModelUpdateAvailable => _baseDir != null && File.GetLastWriteTimeUtc(Path.Combine(_baseDir, ModelFile)) != _modelWriteTime;
 
     public bool SetLogLevel(SpdlogLogLevelOption logLevelStdout, SpdlogLogLevelOption logLevelFile) => true;
 
@@ -391,10 +393,16 @@ public class TypinatorCoreWrapper : ITypinatorCoreWrapper
     private TypinatorModel ReadModel()
     {
         var path = Path.Combine(BaseDir, ModelFile);
+        _modelWriteTime = File.GetLastWriteTimeUtc(path);
         return File.Exists(path) ? JsonSerializer.Deserialize<TypinatorModel>(File.ReadAllText(path)) ?? new() : new();
     }
 
-    private void WriteModel() => File.WriteAllText(Path.Combine(BaseDir, ModelFile), JsonSerializer.Serialize(_model));
+    private void WriteModel()
+    {
+        var path = Path.Combine(BaseDir, ModelFile);
+        File.WriteAllText(path, JsonSerializer.Serialize(_model));
+        _modelWriteTime = File.GetLastWriteTimeUtc(path);
+    }
 
     /// <summary>Local settings are read from their file on each call, so changes written by others are seen.</summary>
     private JsonObject ReadSettings()

@@ -3,7 +3,7 @@
  * The model: a table of top-level windows (HWND, class, process), one of them in the foreground; one text field
  * (caret and selection anchor) that all of them show; the low-level keyboard hooks (WH_KEYBOARD_LL) with the thread
  * that installed each; and a raw input thread that takes key events in order (SendInput: injected; winstub_type/key:
- * typed by a user), hands each to every hook on the hook's own thread (inside that thread's GetMessage/PeekMessage,
+ * typed by a user), hands each to every hook on the hook's own thread (inside that thread's GetMessage,
  * newest hook first, waiting up to HOOK_TIMEOUT_MS, after which the hook is removed, as on Windows 7 and later) and,
  * unless a hook returned non-zero, updates the key state and applies the key to the field. CallNextHookEx returns 0:
  * the input thread itself then calls the next hook. With no hook and nothing queued, events are applied at once on
@@ -620,19 +620,6 @@ int GetMessageW(MSG_T *msg, void *hwnd, uint32_t min, uint32_t max) {
     memmove(t->msgs, t->msgs + 1, sizeof(MSG_T) * (size_t)(--t->nmsgs));
     pthread_mutex_unlock(&mu);
     return msg->message == WM_QUIT ? 0 : 1;
-}
-int PeekMessageW(MSG_T *msg, void *hwnd, uint32_t min, uint32_t max, uint32_t remove) {
-    (void)hwnd; (void)min; (void)max;
-    pthread_mutex_lock(&mu);
-    tq_t *t = my_tq();
-    serve_hooks(t);
-    int r = t->nmsgs > 0;
-    if (r) {
-        *msg = t->msgs[0];
-        if (remove & 1) memmove(t->msgs, t->msgs + 1, sizeof(MSG_T) * (size_t)(--t->nmsgs));
-    }
-    pthread_mutex_unlock(&mu);
-    return r;
 }
 int PostThreadMessageW(uint32_t tid, uint32_t m, uintptr_t w, intptr_t l) {
     pthread_mutex_lock(&mu);

@@ -18,6 +18,10 @@ public static class Desktop
     [DllImport(Lib, CharSet = CharSet.Unicode)] static extern void winstub_set_clipboard_text(string? text);
     [DllImport(Lib, CharSet = CharSet.Unicode)] static extern void winstub_set_foreground(string windowClass, string processName);
 
+    /// <summary>user32's OpenClipboard/CloseClipboard as another window calls them.</summary>
+    [DllImport(Lib)] public static extern bool OpenClipboard(IntPtr owner);
+    [DllImport(Lib)] public static extern bool CloseClipboard();
+
     /// <summary>Empty field and clipboard, no queued input, no keys down, the default foreground window (Edit, notepad.exe).</summary>
     public static void Reset() => winstub_reset();
 
