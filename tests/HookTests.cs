@@ -25,19 +25,15 @@ public class HookTests : IDisposable
     {
         Desktop.Reset();
         _core = TestCore.Start(TestCore.Rule("teh", "the"));
-        ExpansionConfig.DedicatedHookThread = true;
-        TypinatorInputListener.Start(_core.Manager);
+        _core.StartHook();
     }
 
     public void Dispose()
     {
         try
         {
-            TypinatorInputListener.Stop();
-            ExpansionConfig.DedicatedHookThread = false;
             ExpansionConfig.MaxInputTextLength = _maxInput;
             ExpansionSettings.LoadAppSettingsFromJson("{}");
-            ExpansionSettings.UpdateActiveProcess("");
         }
         finally
         {

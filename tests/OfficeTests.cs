@@ -9,27 +9,22 @@ namespace ExpansionEngine.Tests;
 public class OfficeTests : IDisposable
 {
     readonly TestCore _core;
-    readonly bool _dedicatedHookThread = ExpansionConfig.DedicatedHookThread;
 
     public OfficeTests()
     {
         Desktop.Reset();
         _core = TestCore.Start(TestCore.Rule("teh", "the"));
-        ExpansionConfig.DedicatedHookThread = true;
-        TypinatorInputListener.Start(_core.Manager);
+        _core.StartHook();
     }
 
     public void Dispose()
     {
         try
         {
-            TypinatorInputListener.Stop();
-            ExpansionConfig.DedicatedHookThread = _dedicatedHookThread;
-            ExpansionSettings.UpdateActiveProcess("");
+            _core.Dispose();
         }
         finally
         {
-            _core.Dispose();
             Desktop.Reset();
         }
     }

@@ -81,9 +81,8 @@ public class StartTests
         using var core = TestCore.Start(TestCore.Rule("sig", "Hello {{name?Your name}}!"));
         // As Program.Start joins them.
         ExpansionHandler.Init(new ExpansionHelper(core.Manager));
-        ExpansionConfig.DedicatedHookThread = true;
         ExpansionConfig.ResolveOnWorker = true;
-        TypinatorInputListener.Start(core.Manager);
+        core.StartHook();
         try
         {
             Desktop.Type("sig ");
@@ -101,8 +100,6 @@ public class StartTests
         }
         finally
         {
-            TypinatorInputListener.Stop();
-            ExpansionConfig.DedicatedHookThread = false;
             ExpansionConfig.ResolveOnWorker = false;
             ExpansionHandler.Init(null!);
             Desktop.Reset();

@@ -74,28 +74,19 @@ public class TypingTests : IDisposable
     public void KeyTypedWhileTheExpansionRunsIsReplayedAfterIt()
     {
         using var core = TestCore.Start(TestCore.Rule("dl", "A{delay:0.4}B"));
-        ExpansionConfig.DedicatedHookThread = true;
-        TypinatorInputListener.Start(core.Manager);
-        try
-        {
-            Desktop.SetField("see dl");
-            Assert.True(core.Manager.DoExpansion(new ExpansionRequest("see dl", true)).Started);
+        core.StartHook();
+        Desktop.SetField("see dl");
+        Assert.True(core.Manager.DoExpansion(new ExpansionRequest("see dl", true)).Started);
 
-            // The delay holds the expansion after "A": the user types meanwhile.
-            var watch = Stopwatch.StartNew();
-            while (Desktop.Field != "see A" && watch.ElapsedMilliseconds < 2000)
-                Thread.Sleep(5);
-            Assert.Equal("see A", Desktop.Field);
-            Desktop.Type("x");
-            TestCore.Settle();
+        // The delay holds the expansion after "A": the user types meanwhile.
+        var watch = Stopwatch.StartNew();
+        while (Desktop.Field != "see A" && watch.ElapsedMilliseconds < 2000)
+            Thread.Sleep(5);
+        Assert.Equal("see A", Desktop.Field);
+        Desktop.Type("x");
+        TestCore.Settle();
 
-            Assert.Equal("see ABx", Desktop.Field);
-        }
-        finally
-        {
-            TypinatorInputListener.Stop();
-            ExpansionConfig.DedicatedHookThread = false;
-        }
+        Assert.Equal("see ABx", Desktop.Field);
     }
 
     [Fact]

@@ -18,6 +18,7 @@ public sealed class TestCore : IDisposable
 {
     private readonly string? _previousBasePath;
     private readonly int _previousGlobalWait;
+    private bool? _previousDedicatedHookThread;
 
     private TestCore(string baseDir)
     {
@@ -127,10 +128,24 @@ public sealed class TestCore : IDisposable
         return true;
     }
 
+    /// <summary>Starts the keyboard hook on its own thread over this core, as the program does; Dispose stops it.</summary>
+    public void StartHook()
+    {
+        _previousDedicatedHookThread = ExpansionConfig.DedicatedHookThread;
+        ExpansionConfig.DedicatedHookThread = true;
+        TypinatorInputListener.Start(Manager);
+    }
+
     public void Dispose()
     {
         try
         {
+            if (_previousDedicatedHookThread is { } dedicatedHookThread)
+            {
+                TypinatorInputListener.Stop();
+                ExpansionConfig.DedicatedHookThread = dedicatedHookThread;
+                ExpansionSettings.UpdateActiveProcess("");
+            }
             Manager.Dispose();
         }
         finally
