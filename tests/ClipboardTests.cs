@@ -74,13 +74,18 @@ public class ClipboardTests : IDisposable
     [Fact]
     public void RtfExpansionIsPastedAsItsText()
     {
-        using var core = TestCore.Start(TestCore.Rule("xrtf", @"{\rtf1\ansi{\fonttbl\f0\fswiss Helvetica;}\f0\pard Rich {\b text} here\par}", "rtf"));
-        Desktop.SetField("xrtf");
+        const string rtf = @"{\rtf1\ansi{\fonttbl\f0\fswiss Helvetica;}\f0\pard Rich {\b text} here\par}";
+        // The second rule holds the same document declared as plain text, as rich snippets are saved by some editors.
+        using var core = TestCore.Start(TestCore.Rule("xrtf", rtf, "rtf"), TestCore.Rule("xrtp", rtf));
+        foreach (var abbreviation in new[] { "xrtf", "xrtp" })
+        {
+            Desktop.SetField(abbreviation);
 
-        Assert.True(core.Expand("xrtf"));
-        TestCore.Settle();
+            Assert.True(core.Expand(abbreviation));
+            TestCore.Settle();
 
-        Assert.Equal("Rich text here", Desktop.Field.TrimEnd('\r', '\n'));
+            Assert.Equal("Rich text here", Desktop.Field.TrimEnd('\r', '\n'));
+        }
     }
 
     [Fact]

@@ -141,6 +141,14 @@ public class CoreLibTests
     }
 
     [Fact]
+    public void TemplatePlaceholderWithoutValueTakesItsDefault()
+    {
+        var values = new System.Collections.Generic.Dictionary<string, string> { ["name"] = "Ann" };
+
+        Assert.Equal("Ann, friend, , pal", TemplateReplacer.ReplacePlaceholders("{?name(x)}, {?who(friend)}, {{?who}}, {{?who(pal)}}", values));
+    }
+
+    [Fact]
     public void AppInit_LoadsAppSettingsFile_MalformedKeepsDefaults()
     {
         var defaultLength = new AppSetting().DirectExpansionLength;

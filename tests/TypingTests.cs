@@ -170,4 +170,17 @@ public class TypingTests : IDisposable
         Assert.True(RtfTextExtractor.IsRtf(rtf));
         Assert.Equal("First bold paragraph.\nSecond café paragraph.\n", RtfTextExtractor.ToPlainText(rtf));
     }
+
+    [Fact]
+    public void RtfPlaceholderValueKeepsTheGroupsAndTheUnicodeFallbackOfItsPlace()
+    {
+        // The placeholder starts inside a bold group: the group's closing brace stays.
+        Assert.True(RtfPlaceholderEvaluator.TryEvaluate(@"{\rtf1\ansi {\b \{da}te\} end}", _ => "X", out var bold));
+        Assert.Equal(@"{\rtf1\ansi {\b X} end}", bold);
+
+        // No fallback characters are read after \u here (\uc0), and U+FF01 is past the signed 16-bit range.
+        Assert.True(RtfPlaceholderEvaluator.TryEvaluate(@"{\rtf1\ansi\uc0 \{v\}}", _ => "é\uFF01", out var unicode));
+        Assert.Equal(@"{\rtf1\ansi\uc0 {\uc1\u233?}{\uc1\u-255?}}", unicode);
+        Assert.Equal("é\uFF01", RtfTextExtractor.ToPlainText(unicode));
+    }
 }

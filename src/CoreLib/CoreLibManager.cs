@@ -1233,8 +1233,10 @@ public class CoreLibManager
             // template and paste the substituted document as text/rtf.
             if (RtfPlaceholderEvaluator.TryEvaluate(expanded, joined => EvaluateValueExpressions(joined, result), out var substituted))
             {
-                // Character shading is added to the substituted RTF before it is stored.
+                // Character shading is added to the substituted RTF before it is stored, as text/rtf
+                // also when the rule declared plain text.
                 result.SetExpansionData(RtfWordCompat.AddCharacterShading(substituted));
+                result.ExpansionType = TEXT_RTF;
                 return true;
             }
 

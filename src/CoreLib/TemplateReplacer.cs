@@ -14,9 +14,9 @@ public static class TemplateReplacer
         input = doubleRegex.Replace(input, match =>
         {
             string key = match.Groups["key"].Value.Trim();
-            // Group 2 is the text in brackets after the key; a missing key with no default becomes
-            // an empty string.
-            string defaultValue = match.Groups[2].Success ? match.Groups[2].Value : "";
+            // Group 1 is the text in brackets after the key (unnamed groups are numbered before the
+            // named key); a missing key with no default becomes an empty string.
+            string defaultValue = match.Groups[1].Success ? match.Groups[1].Value : "";
             return values.TryGetValue(key, out var value) ? value : defaultValue;
         });
 
@@ -25,7 +25,7 @@ public static class TemplateReplacer
             // The key is trimmed, so "{? name }" looks up "name", and the lookup follows the
             // dictionary's own comparer.
             string key = match.Groups["key"].Value.Trim();
-            string defaultValue = match.Groups[2].Success ? match.Groups[2].Value : "";
+            string defaultValue = match.Groups[1].Success ? match.Groups[1].Value : "";
             return values.TryGetValue(key, out var value) ? value : defaultValue;
         });
         return input;

@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using System.Security.Principal;
 
 namespace TypinatorExpansion.Diagnostics;
@@ -33,7 +34,10 @@ public static class UserUtils
     {
         using WindowsIdentity currentUser = System.Security.Principal.WindowsIdentity.GetCurrent();
         IdentityReferenceCollection? roles = currentUser.Groups;
-        // Groups can be null, and then the result is false.
-        return roles is not null && roles.Contains(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null));
+        var administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+        // Groups can be null, and it leaves out deny-only groups, which is how a filtered
+        // (non-elevated) token holds Administrators; those are read from the deny-only SID claims.
+        return (roles is not null && roles.Contains(administrators)) ||
+               currentUser.FindAll(ClaimTypes.DenyOnlySid).Any(claim => claim.Value == administrators.Value);
     }
 }

@@ -23,8 +23,8 @@ public static class ExpansionUtils
                 dw.WriteBytes(memoryBytes);
                 // StoreAsync must complete before the stream is handed out, or the reference could
                 // point at unwritten data.
-                dw.StoreAsync().GetResults();
-                dw.FlushAsync().GetResults();
+                dw.StoreAsync().AsTask().Wait();
+                dw.FlushAsync().AsTask().Wait();
                 return RandomAccessStreamReference.CreateFromStream(ms);
             }
         }
@@ -109,9 +109,9 @@ public static class ExpansionUtils
         byte[] bytes = Array.Empty<byte>();
         try
         {
-            // ExpansionAsText may already have decoded base64 once; this decodes the result again
-            // into image bytes.
-            bytes = Convert.FromBase64String(ExpansionAsText(rule));
+            // The rule holds the image as base64 (encoding base64 or binary); ExpansionAsText would
+            // give a size label or decoded text instead.
+            bytes = Convert.FromBase64String(rule.Expansion ?? string.Empty);
             if (bytes.Length > 0)
             {
                 using MemoryStream stream = new MemoryStream(bytes);

@@ -70,9 +70,17 @@ namespace TypinatorExpansion.Expansion
             for (int i = 0; i < spans.Count; i++)
             {
                 // RTF between tokens is copied verbatim; formatting inside a token's raw span is
-                // replaced by the escaped value.
+                // replaced by the escaped value, but the span's group braces are kept, so a token
+                // that crosses a group edge leaves the groups balanced.
                 sb.Append(rtf, position, spans[i].rawStart - position);
                 sb.Append(RtfTextExtractor.EscapeForRtf(values[i]));
+                for (int k = spans[i].rawStart; k < spans[i].rawEnd; k++)
+                {
+                    if (rtf[k] == '\\')
+                        k++;
+                    else if (rtf[k] == '{' || rtf[k] == '}')
+                        sb.Append(rtf[k]);
+                }
                 position = spans[i].rawEnd;
             }
             sb.Append(rtf, position, rtf.Length - position);

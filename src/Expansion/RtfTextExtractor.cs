@@ -281,7 +281,9 @@ namespace TypinatorExpansion.Expansion
                         if (c >= 0x20 && c <= 0x7F)
                             sb.Append(c);
                         else if (c > 0x7F)
-                            sb.Append(@"\u").Append(((int)c).ToString(CultureInfo.InvariantCulture)).Append('?');
+                            // Signed 16-bit value, in a group of its own with one fallback character
+                            // whatever \ucN the surrounding text has set.
+                            sb.Append(@"{\uc1\u").Append(((short)c).ToString(CultureInfo.InvariantCulture)).Append("?}");
                         break;
                 }
             }

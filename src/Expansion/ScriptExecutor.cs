@@ -18,6 +18,8 @@ namespace TypinatorExpansion.Expansion
 
         private const int ScriptTimeoutMs = 10_000;
 
+        private static readonly object RunLock = new object();
+
         /// <summary>
         /// Written without a byte-order mark, so the file starts with the code's first character.
         /// </summary>
@@ -45,7 +47,12 @@ namespace TypinatorExpansion.Expansion
                 arguments.AddRange(prefixArgs);
                 arguments.Add(scriptPath);
 
-                return RestrictedProcessRunner.Run(executable, arguments, scriptDir, ScriptTimeoutMs);
+                // One run at a time: a child inherits every inheritable handle of this process, so it
+                // would hold a concurrent run's output files open.
+                lock (RunLock)
+                {
+                    return RestrictedProcessRunner.Run(executable, arguments, scriptDir, ScriptTimeoutMs);
+                }
             }
             catch (System.ComponentModel.Win32Exception)
             {
@@ -259,8 +266,9 @@ namespace TypinatorExpansion.Expansion
             }
 
             /// <summary>
-            /// Every part, including executable, is wrapped in double quotes, and each '"' or '\'
-            /// inside it is prefixed with a backslash.
+            /// Every part, including executable, is wrapped in double quotes. As Windows parses it,
+            /// backslashes are literal except before a '"': those and the ones before the closing
+            /// quote are doubled, and each '"' inside is prefixed with a backslash.
             /// </summary>
             private static string BuildCommandLine(string executable, IReadOnlyList<string> arguments)
             {
@@ -277,12 +285,19 @@ namespace TypinatorExpansion.Expansion
             private static void AppendQuoted(StringBuilder sb, string value)
             {
                 sb.Append('"');
+                int backslashes = 0;
                 foreach (char c in value)
                 {
-                    if (c == '"' || c == '\\')
-                        sb.Append('\\');
+                    if (c == '\\')
+                    {
+                        backslashes++;
+                        continue;
+                    }
+                    sb.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
+                    backslashes = 0;
                     sb.Append(c);
                 }
+                sb.Append('\\', backslashes * 2);
                 sb.Append('"');
             }
 

@@ -256,7 +256,7 @@ internal static class KeyboardSender
         bool allSucceeded = true;
         int start = 0;
         // Adding inputs.Length as the final break sends the tail after the last emoji. For "a😀b"
-        // the breaks are [2, 6], giving the segments [0..2], [2..6] and [6..8].
+        // the breaks are [2, 4, 6], giving the segments [0..2], [2..4], [4..6] and [6..8].
         foreach (int end in breaks.Append(inputs.Length))
         {
             // Skips empty segments. These occur when an emoji is first, giving a break at 0, or
@@ -278,8 +278,8 @@ internal static class KeyboardSender
     // Appends keydown + keyup per character: Enter for '\n', '\r' and '↩', Tab for '\t',
     // Backspace for '\b', and Unicode events for everything else.
     //
-    // A surrogate pair (emoji) becomes two code-unit events, placed in a segment of its
-    // own so the sender can pause around it.
+    // A surrogate pair (emoji) becomes two code-unit events, each half placed in a segment of
+    // its own so the sender can pause between and around them.
     internal static void AppendTextInputs(List<Input> input, string text, List<int>? breaks = null)
     {
         for (int i = 0; i < text.Length; i++)
@@ -291,11 +291,12 @@ internal static class KeyboardSender
                 char.IsLowSurrogate(text[i + 1]))
             {
                 var low = text[++i];
-                // Records the index where this emoji's four events start. The second Add below
-                // records where they end, so the pair sits in its own segment.
+                // Records the index where this emoji's four events start, where its low half starts
+                // and where they end, so each half sits in a segment of its own.
                 breaks?.Add(input.Count); // segment end: pause here so the target handles each half separately
                 input.Add(CreateKeyEvent(0, character, KeyEvents.Unicode));
                 input.Add(CreateKeyEvent(0, character, KeyEvents.KeyUp | KeyEvents.Unicode));
+                breaks?.Add(input.Count);
                 input.Add(CreateKeyEvent(0, low, KeyEvents.Unicode));
                 input.Add(CreateKeyEvent(0, low, KeyEvents.KeyUp | KeyEvents.Unicode));
                 breaks?.Add(input.Count);

@@ -267,7 +267,10 @@ public class Log
         {
             lock (RecentMessagesLock)
             {
-                RecentMessages.Enqueue(logMessage);
+                // Read again under the lock: collection may have been turned off (and the history
+                // cleared) since the check above.
+                if (CollectLogMessages)
+                    RecentMessages.Enqueue(logMessage);
                 // A history size of 0 keeps nothing: every enqueued row is removed straight away.
                 while (RecentMessages.Count > _logHistorySize)
                 {

@@ -122,9 +122,9 @@ internal static class ExcelCellEditor
                 if (gate.TryAbandon())
                     return false;
 
-                // The worker won the gate, so it is exactly one Select() from done.
-                if (!task.Wait(CaretMoveTimeoutMs))
-                    return false;
+                // The worker won the gate, so it is exactly one Select() from done; it is waited for
+                // without a limit, as a false would let the caller move the caret a second time.
+                task.Wait();
             }
             // Result is read only after Wait returned true; worker exceptions are caught below as
             // false.

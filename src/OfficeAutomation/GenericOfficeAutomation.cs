@@ -273,6 +273,7 @@ namespace TypinatorExpansion.OfficeAutomation
         protected virtual bool DeleteByRange(int count)
         {
             object selection = null;
+            bool extended = false;
             try
             {
                 selection = GetSelection();
@@ -287,6 +288,7 @@ namespace TypinatorExpansion.OfficeAutomation
                     selection,
                     new object[] { 1, count, 1 }  // unit, count, extend = 1
                 );
+                extended = true;
                 selection.GetType().InvokeMember(
                     Delete,
                     BindingFlags.InvokeMethod,
@@ -294,6 +296,7 @@ namespace TypinatorExpansion.OfficeAutomation
                     selection,
                     null
                 );
+                extended = false;
                 return true;
             }
             catch (Exception ex) when (IsIgnorableComException(ex))
@@ -306,6 +309,13 @@ namespace TypinatorExpansion.OfficeAutomation
             }
             finally
             {
+                // A failed Delete leaves the selection extended; it is collapsed back to the caret
+                // (wdCollapseEnd), so the backspace fallback deletes only count characters.
+                if (extended)
+                {
+                    try { selection.GetType().InvokeMember("Collapse", BindingFlags.InvokeMethod, null, selection, new object[] { 0 }); }
+                    catch (Exception) { }
+                }
                 ReleaseCom(selection);
             }
             return false;
@@ -506,8 +516,8 @@ namespace TypinatorExpansion.OfficeAutomation
                 {
                     { 4, "Bitmap" },          // wdPasteBitmap
                     { 9, "Enhanced Metafile" }, // wdPasteEnhancedMetafile  
-                    { 5, "Metafile Picture" },
-                    { 6, "Device Independent Bitmap" },
+                    { 3, "Metafile Picture" }, // wdPasteMetafilePicture
+                    { 5, "Device Independent Bitmap" }, // wdPasteDeviceIndependentBitmap
                     { 8, "Shape" }              // wdPasteShape
                 };
 

@@ -246,6 +246,8 @@ namespace TypinatorExpansion.OfficeAutomation
             if (sel.Type != PpSelectionType.ppSelectionText) return false;
 
             TextRange? selectionRange = null;
+            TextFrame? textFrame = null;
+            TextRange? frameRange = null;
             TextRange? target = null;
             TextRange? paste = null;
             bool pasteOwnsTarget = false;
@@ -265,8 +267,11 @@ namespace TypinatorExpansion.OfficeAutomation
                     else
                     {
                         // An empty range at the caret, so the paste inserts without replacing
-                        // anything.
-                        target = selectionRange.Characters(selectionRange.Start, 0);
+                        // anything. Start is a frame position, so Characters is applied to the
+                        // whole text frame, as in DeleteByRange.
+                        textFrame = (TextFrame)selectionRange.Parent;
+                        frameRange = textFrame.TextRange;
+                        target = frameRange.Characters(selectionRange.Start, 0);
                     }
 
                     if (target == null) return false;
@@ -311,6 +316,8 @@ namespace TypinatorExpansion.OfficeAutomation
                 ReleaseCom(paste);
                 // Skipped when target is selectionRange, which is released on the next line.
                 if (!pasteOwnsTarget) ReleaseCom(target);
+                ReleaseCom(frameRange);
+                ReleaseCom(textFrame);
                 ReleaseCom(selectionRange);
             }
         }

@@ -176,6 +176,7 @@ public class SentryHandler
     }
     
     [System.Diagnostics.Conditional("USE_SENTRY")]
+    [System.Diagnostics.Conditional("USE_MARKERFILE")]
     public static void DeleteMarkerFile()
     {
         if (!ExpansionConfig.SendExceptionsToSentry)

@@ -1,4 +1,5 @@
-// Stand-in for WinRT Windows.Storage.Streams (and the IAsyncOperation of Windows.Foundation): in-memory streams.
+// Stand-in for WinRT Windows.Storage.Streams (and the IAsyncOperation of Windows.Foundation, with the AsTask of
+// System.Runtime.WindowsRuntime): in-memory streams.
 using System.IO;
 using Windows.Foundation;
 
@@ -12,6 +13,15 @@ namespace Windows.Foundation
     internal sealed class CompletedOperation<TResult>(TResult result) : IAsyncOperation<TResult>
     {
         public TResult GetResults() => result;
+    }
+}
+
+namespace System
+{
+    public static class WindowsRuntimeSystemExtensions
+    {
+        // The operations here complete when they are created.
+        public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> operation) => Task.FromResult(operation.GetResults());
     }
 }
 
