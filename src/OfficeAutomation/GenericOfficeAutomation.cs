@@ -29,6 +29,7 @@ namespace TypinatorExpansion.OfficeAutomation
         protected const string Moveup = "MoveUp";
         protected const string Endkey = "EndKey";
         protected const string Delete = "Delete";
+        protected const string Collapse = "Collapse";
         protected const string Typebackspace = "TypeBackspace";
         protected const string Typetext = "TypeText";
 
@@ -313,7 +314,7 @@ namespace TypinatorExpansion.OfficeAutomation
                 // (wdCollapseEnd), so the backspace fallback deletes only count characters.
                 if (extended)
                 {
-                    try { selection.GetType().InvokeMember("Collapse", BindingFlags.InvokeMethod, null, selection, new object[] { 0 }); }
+                    try { selection.GetType().InvokeMember(Collapse, BindingFlags.InvokeMethod, null, selection, new object[] { 0 }); }
                     catch (Exception) { }
                 }
                 ReleaseCom(selection);
