@@ -84,8 +84,8 @@ public class CoreLibTests
         store.UpdateLocalSettings(new JsonObject
         {
             [CoreLibManager.LS_GLOBALWAIT] = 25,
-            [CoreLibManager.LS_SYNCED_DIRS1] = new JsonArray(new JsonObject { ["synced_dir"] = personal }),
-            [CoreLibManager.LS_SYNCED_DIRS2] = new JsonArray(new JsonObject { ["synced_dir"] = team, ["synced_dir_mode"] = "r" }),
+            [CoreLibManager.LS_PERSONAL_SYNCED_DIRS] = new JsonArray(new JsonObject { ["synced_dir"] = personal }),
+            [CoreLibManager.LS_TEAM_SYNCED_DIRS] = new JsonArray(new JsonObject { ["synced_dir"] = team, ["synced_dir_mode"] = "r" }),
         });
 
         Assert.True(core.Manager.LoadLocalSettings(false));

@@ -32,8 +32,8 @@ public class CoreLibManager
     public const string LS_SYNCED_SETS = "synced_sets";
     public const string LS_SYNCED_DIR = "synced_dir";
 
-    public const string LS_SYNCED_DIRS1 = "personal_synced_directories";
-    public const string LS_SYNCED_DIRS2 = "team_synced_directories";
+    public const string LS_PERSONAL_SYNCED_DIRS = "personal_synced_directories";
+    public const string LS_TEAM_SYNCED_DIRS = "team_synced_directories";
 
     public const string LS_SYNCED_DIR_MODE = "synced_dir_mode";
     public const string LS_SHORTCUTS = "shortcuts";
@@ -285,7 +285,7 @@ public class CoreLibManager
 
         var expanding = false;
         var armed = false;
-        var stopwatch = Stopwatch.GetTimestamp();
+        var startTimestamp = Stopwatch.GetTimestamp();
         try
         {
             var expansion = MatchAbbreviation(input);
@@ -344,7 +344,7 @@ public class CoreLibManager
         }
         catch (Exception e)
         {
-            log.Warn("Error during expansion (input length {}) in {}ms", input.Length, ElapsedMs(stopwatch), e);
+            log.Warn("Error during expansion (input length {}) in {}ms", input.Length, ElapsedMs(startTimestamp), e);
             // Disarming is only needed once matching succeeded and before an expansion started,
             // since a started expansion resets its own state.
             if (armed && !expanding)
@@ -523,7 +523,6 @@ public class CoreLibManager
     public bool DoExpansion(ExpansionJob job, bool allowInline = true)
     {
         var expansion = job.Expansion;
-        _ = job.RequiresDeletion;
 
         if (ExpansionPreflight.IsImageRejectedByApp(expansion))
         {
@@ -793,7 +792,7 @@ public class CoreLibManager
 
     public int ValidateTypinatorModel(TypinatorModel? model, bool updateHost)
     {
-        var c = 0;
+        var correctionCount = 0;
         if (model != null)
         {
             if (updateHost)
@@ -812,7 +811,7 @@ public class CoreLibManager
                         log.Warn("Found inconsistent rule count for set {}: {} vs {}",
                             set.Id, set.RulesCount, set.Rules.Count);
                         set.RulesCount = set.Rules.Count;
-                        c++;
+                        correctionCount++;
                     }
 
                     foreach (var rule in set.Rules)
@@ -822,14 +821,14 @@ public class CoreLibManager
                             log.Warn("Found inconsistent rule set id for rule {}: {} vs {}",
                                 rule.Id, rule.SetId, set.Id);
                             rule.SetId = set.Id;
-                            c++;
+                            correctionCount++;
                         }
                     }
                 }
             }
         }
 
-        return c;
+        return correctionCount;
     }
 
     public TypinatorModel? SaveTypinatorModel(TypinatorModel? typinatorModel)
@@ -1066,7 +1065,7 @@ public class CoreLibManager
     {
         try
         {
-            if (!_localSettings.ContainsKey(LS_SYNCED_DIRS1))
+            if (!_localSettings.ContainsKey(LS_PERSONAL_SYNCED_DIRS))
             {
                 // Settings are reloaded from the core when the personal key is missing, keeping
                 // the current ones if the core returns null.
@@ -1074,7 +1073,7 @@ public class CoreLibManager
             }
 
             var directories = new List<string>();
-            foreach (var key in new[] { LS_SYNCED_DIRS1, LS_SYNCED_DIRS2 })
+            foreach (var key in new[] { LS_PERSONAL_SYNCED_DIRS, LS_TEAM_SYNCED_DIRS })
             {
                 if (_localSettings[key] is not JsonArray syncDirs)
                 {
@@ -1158,8 +1157,7 @@ public class CoreLibManager
         string applicationId)
     {
         evaluationContext.ApplicationId = applicationId;
-        var evaluated = _coreLib.EvaluateTypinatorLang(input, ref evaluationContext) ?? "";
-        return evaluated;
+        return _coreLib.EvaluateTypinatorLang(input, ref evaluationContext) ?? "";
     }
 
     /// <summary>
@@ -1241,8 +1239,7 @@ public class CoreLibManager
             }
 
             // Unknown constructs or nested evaluation: plain text paste fallback.
-            var text = RtfTextExtractor.ToPlainText(expanded);
-            expanded = text;
+            expanded = RtfTextExtractor.ToPlainText(expanded);
             result.SetExpansionData(expanded);
             // After plain text conversion the type is text/plain so later steps treat it as text.
             result.ExpansionType = TEXT_PLAIN;
@@ -1473,12 +1470,12 @@ public class CoreLibManager
             result.EvaluationContextId = evaluationContext.Id;
             InjectPredefinedVariables(evaluationContext, result);
 
-            var local = joined;
+            var current = joined;
             for (var i = 0; i < MAX_EVALUATION_DEPTH; i++)
             {
-                var previous = local;
-                local = EvaluateLang(local, ref evaluationContext, result.ApplicationId);
-                if (!_coreLib.ContainsTypinatorLang(local) || string.Equals(local, previous, StringComparison.Ordinal))
+                var previous = current;
+                current = EvaluateLang(current, ref evaluationContext, result.ApplicationId);
+                if (!_coreLib.ContainsTypinatorLang(current) || string.Equals(current, previous, StringComparison.Ordinal))
                 {
                     break;
                 }
@@ -1486,7 +1483,7 @@ public class CoreLibManager
 
             // Null signals the caller to leave the RTF fast path and fall back to plain text
             // conversion.
-            return _coreLib.ContainsTypinatorLang(local) ? null : local;
+            return _coreLib.ContainsTypinatorLang(current) ? null : current;
         }
         catch (Exception x)
         {
@@ -1502,8 +1499,7 @@ public class CoreLibManager
         {
             try
             {
-                var text = HtmlTextExtractor.ToPlainText(expanded);
-                expanded = text;
+                expanded = HtmlTextExtractor.ToPlainText(expanded);
                 result.SetExpansionData(expanded);
                 result.ExpansionType = TEXT_PLAIN;
                 return true;
@@ -1853,8 +1849,8 @@ public class CoreLibManager
     private void StartPeriodicSync()
     {
         // 900000 ms is 15 minutes; the timer keeps running for the lifetime of the process.
-        var aTimer = new System.Timers.Timer(900000);
-        aTimer.Elapsed += (_, _) =>
+        var syncTimer = new System.Timers.Timer(900000);
+        syncTimer.Elapsed += (_, _) =>
         {
             try
             {
@@ -1869,7 +1865,7 @@ public class CoreLibManager
                 log.Warn("Error during periodic sync, no UI refresh will be triggered.", e);
             }
         };
-        aTimer.Enabled = true;
+        syncTimer.Enabled = true;
     }
 
     public bool SyncModelIfUpdatesAvailable(bool forceSync)

@@ -50,10 +50,10 @@ public sealed class SyncFolderSettings
     public static string Describe(ISet<string> folders)
         => folders.Count > 0 ? string.Join(",", folders) : "None";
 
-    private static void AddDirectories(JsonArray? syncDirDict, HashSet<string> readWrite, HashSet<string> readOnly)
+    private static void AddDirectories(JsonArray? syncDirEntries, HashSet<string> readWrite, HashSet<string> readOnly)
     {
-        if (syncDirDict == null) return;
-        foreach (var jsonNode in syncDirDict)
+        if (syncDirEntries == null) return;
+        foreach (var jsonNode in syncDirEntries)
         {
             // Entries with no synced_dir are skipped entirely, whatever mode they declare.
             var syncDir = jsonNode?["synced_dir"]?.GetValue<string>();
