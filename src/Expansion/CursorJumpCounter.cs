@@ -8,17 +8,17 @@ internal static class CursorJumpCounter
     internal readonly record struct CursorJumps(int CharJumps, int LineJumps);
 
     /// <summary>
-    /// Jumps for the text after <paramref name="cursorPos"/>. With <paramref name="isLevelThree"/> the line breaks
+    /// Jumps for the text after <paramref name="cursorPos"/>. With <paramref name="useLineJumps"/> the line breaks
     /// after the marker become line jumps (Up, then End) and the char jumps only cover the marker's own line.
     /// </summary>
-    public static CursorJumps CountJumpsAfterCursor(string text, int cursorPos, bool disableGraphemeCount, bool isLevelThree)
+    public static CursorJumps CountJumpsAfterCursor(string text, int cursorPos, bool disableGraphemeCount, bool useLineJumps)
     {
         if (string.IsNullOrEmpty(text) || cursorPos < 0 || cursorPos >= text.Length)
             return default;
 
         string after = text.Substring(cursorPos);
         int lineJumps = 0;
-        if (isLevelThree)
+        if (useLineJumps)
         {
             var lines = ExpansionHandler.SplitLines(after);
             lineJumps = lines.Length - 1;

@@ -40,18 +40,18 @@ public class ExpansionConfig
     public static bool IsExpanding
     {
         get => _isExpanding;
-        // The start tick is only refreshed on true, so ExpandingSinceTicks keeps the start of the
+        // The start time is only refreshed on true, so ExpandingSinceMs keeps the start of the
         // last expansion after the flag is cleared.
         set
         {
             if (value)
-                ExpandingSinceTicks = System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
+                ExpandingSinceMs = System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
             _isExpanding = value;
         }
     }
 
     /// <summary>When the current expansion was last marked as expanding.</summary>
-    public static long ExpandingSinceTicks { get; private set; }
+    public static long ExpandingSinceMs { get; private set; }
 
     /// <summary>Raised when an expansion has finished.</summary>
     public static event Action ExpansionFinished;
@@ -158,7 +158,7 @@ public class ExpansionConfig
 
     static volatile bool _isLicenseValid;
     static volatile bool _blockExpansions;
-    static bool hg;
+    static bool _isSyncing;
 
     /// <summary>True when the loaded license allows using Typinator.</summary>
     public static bool IsLicenseValid => _isLicenseValid;
@@ -187,13 +187,13 @@ public class ExpansionConfig
 
     public static bool IsSyncing
     {
-        get => hg;
+        get => _isSyncing;
         set
         {
-            if (hg == value)
+            if (_isSyncing == value)
                 return;
 
-            hg = value;
+            _isSyncing = value;
             _updateTrayIcon?.UpdateTrayIcon();
         }
     }
@@ -265,29 +265,29 @@ public class ExpansionConfig
     /// All auto-pause setters and TryChangeState share AutoPauseLock, so a flag and the state
     /// derived from it change together.
     /// </summary>
-    public static void SetInPasswordInput(bool p)
+    public static void SetInPasswordInput(bool inPasswordInput)
     {
         lock (AutoPauseLock)
         {
-            _inPasswordInput = p;
+            _inPasswordInput = inPasswordInput;
             ApplyAutoPause();
         }
     }
-    public static void SetInIme(bool p)
+    public static void SetInIme(bool inIme)
     {
         lock (AutoPauseLock)
         {
-            _inIme = p;
+            _inIme = inIme;
             ApplyAutoPause();
         }
     }
 
     /// <summary>Called by the foreground watcher on every window change.</summary>
-    public static void SetElevatedWindow(bool p)
+    public static void SetElevatedWindow(bool isElevated)
     {
         lock (AutoPauseLock)
         {
-            _elevatedWindow = p;
+            _elevatedWindow = isElevated;
             ApplyAutoPause();
         }
     }

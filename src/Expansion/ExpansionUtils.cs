@@ -208,8 +208,7 @@ public static class ExpansionUtils
         if (expansion == null) return null;
         // Throws FormatException on invalid base64; ExpansionAsText catches it.
         byte[] data = Convert.FromBase64String(expansion);
-        string decodedString = Encoding.Default.GetString(data);
-        return decodedString;
+        return Encoding.Default.GetString(data);
     }
 
     /// <summary>Decodes base64 into a buffer sized for the input. Returns false and an empty bytes array on failure.</summary>

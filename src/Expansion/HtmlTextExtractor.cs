@@ -52,7 +52,7 @@ public static partial class HtmlTextExtractor
         // are lost afterwards.
         t = LineBreakTags().Replace(t, BreakMark.ToString());
         t = AnyTag().Replace(t, string.Empty);
-        t = ClosingBlock().Replace(t, string.Empty);
+        t = ClosingTag().Replace(t, string.Empty);
 
         // collapse layout whitespace: source newlines/indentation carry no text meaning in HTML
         t = SourceWhitespace().Replace(t, " ");
@@ -74,8 +74,8 @@ public static partial class HtmlTextExtractor
     private static Regex CommentBlock() => CommentBlockRegex;
 
     // any remaining closing tags
-    private static readonly Regex ClosingBlockRegex = new(@"</.*?>", RegexOptions.Singleline);
-    private static Regex ClosingBlock() => ClosingBlockRegex;
+    private static readonly Regex ClosingTagRegex = new(@"</.*?>", RegexOptions.Singleline);
+    private static Regex ClosingTag() => ClosingTagRegex;
 
     // the document head with <title>, <meta> and other document machinery
     private static readonly Regex HeadBlockRegex = new(@"<head\b.*?</head\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase);

@@ -172,37 +172,37 @@ namespace TypinatorExpansion.Expansion
             bool negative = false;
             if (end < n && rtf[end] == '-') { negative = true; end++; }
 
-            int num = 0;
-            bool hasNum = false;
+            int param = 0;
+            bool hasParam = false;
             while (end < n && char.IsDigit(rtf[end]))
             {
-                hasNum = true;
-                num = num * 10 + (rtf[end] - '0');
+                hasParam = true;
+                param = param * 10 + (rtf[end] - '0');
                 end++;
             }
-            if (negative) num = -num;
-            int controwEnd = end;
+            if (negative) param = -param;
+            int controlWordEnd = end;
             // One space after a control word is its delimiter, not text.
             if (end < n && rtf[end] == ' ') end++;
 
             switch (word)
             {
                 case "par": case "line": case "sect":
-                    if (!ignore) Emit(sb, starts, ends, '\n', i, controwEnd);
+                    if (!ignore) Emit(sb, starts, ends, '\n', i, controlWordEnd);
                     break;
                 case "tab":
-                    if (!ignore) Emit(sb, starts, ends, '\t', i, controwEnd);
+                    if (!ignore) Emit(sb, starts, ends, '\t', i, controlWordEnd);
                     break;
                 case "uc":
-                    if (hasNum) ucSkip = num;
+                    if (hasParam) ucSkip = param;
                     break;
                 case "u":
-                    if (hasNum)
+                    if (hasParam)
                     {
                         if (!ignore)
                         {
-                            int code = num < 0 ? num + 65536 : num;
-                            Emit(sb, starts, ends, (char)code, i, controwEnd);
+                            int code = param < 0 ? param + 65536 : param;
+                            Emit(sb, starts, ends, (char)code, i, controlWordEnd);
                         }
                         // Skip the \ucN fallback characters that follow.
                         end = SkipUnicodeFallback(rtf, end, ucSkip);

@@ -187,7 +187,7 @@ namespace TypinatorExpansion.Expansion
                             {
                                 // A negative timeout becomes 0xFFFFFFFF, which WaitForSingleObject
                                 // treats as an unlimited wait.
-                                uint wait = WaitForSingleObject(pi.hProcess, (uint)(timeoutMs < 0 ? -1 : timeoutMs));
+                                uint wait = WaitForSingleObject(pi.hProcess, timeoutMs < 0 ? Infinite : (uint)timeoutMs);
                                 if (wait == WaitTimeout)
                                 {
                                     // Output written before the kill is discarded; the caller gets

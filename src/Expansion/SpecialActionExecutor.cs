@@ -39,18 +39,18 @@ internal static class SpecialActionExecutor
         // Start of the next text segment; it advances to each in-range action's position, so the
         // text before that action is written before the action runs.
         int nextPositionStart = 0;
-        foreach (SpecialAction key in context.Plan.SpecialActions)
+        foreach (SpecialAction action in context.Plan.SpecialActions)
         {
             // An action beyond the end of the text runs without moving the segment start; a null
             // text also skips this block.
-            if (key.Pos <= expansionText?.Length)
+            if (action.Pos <= expansionText?.Length)
             {
-                int textLength = key.Pos - nextPositionStart;
+                int textLength = action.Pos - nextPositionStart;
                 if (textLength > 0)
                 {
                     if (context.Expansion.IsTextExpansion)
                     {
-                        // Substring is safe here because nextPositionStart never exceeds key.Pos,
+                        // Substring is safe here because nextPositionStart never exceeds action.Pos,
                         // which is within the text.
                         WritePartialExpansionText(expansionText.Substring(nextPositionStart, textLength), context.Expansion);
                     }
@@ -60,13 +60,13 @@ internal static class SpecialActionExecutor
                     }
                 }
 
-                nextPositionStart = key.Pos;
+                nextPositionStart = action.Pos;
             }
 
-            switch (key.Type)
+            switch (action.Type)
             {
                 case SpecialActionType.Key:
-                    int keySkip = HandleKeyAction(key);
+                    int keySkip = HandleKeyAction(action);
                     // The expected output length grows by the key count the action reports, or by
                     // zero when Count is zero.
                     context.OutputLengthDelta += keySkip;
@@ -74,11 +74,11 @@ internal static class SpecialActionExecutor
                 case SpecialActionType.Wait:
                     // The wait may let focus or the stored handle change, so the handle is saved
                     // and put back, then that window is brought to the front again.
-                    nint expansionBefore = ExpansionConfig.ActiveExpansionWindowHandle;
+                    nint windowBefore = ExpansionConfig.ActiveExpansionWindowHandle;
                     // DelaySec is in seconds, so 0.5 gives a 500 ms wait; the cast drops any
                     // fraction of a millisecond.
-                    KeyboardSender.WaitMillis((int)(key.DelaySec * 1000));
-                    ExpansionConfig.ActiveExpansionWindowHandle = expansionBefore;
+                    KeyboardSender.WaitMillis((int)(action.DelaySec * 1000));
+                    ExpansionConfig.ActiveExpansionWindowHandle = windowBefore;
                     External.WindowsNative.EnsureForegroundWindow(ExpansionConfig.ActiveExpansionWindowHandle, null);
                     break;
                 case SpecialActionType.Paste:
@@ -100,7 +100,7 @@ internal static class SpecialActionExecutor
                     context.OutputLengthDelta += pasteLength;
                     // Only a cursor position after the paste point is shifted; one at or before it
                     // is left as it is.
-                    if (localCursorPosition > key.Pos)
+                    if (localCursorPosition > action.Pos)
                     {
                         localCursorPosition += pasteLength;
                     }
