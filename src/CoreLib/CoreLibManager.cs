@@ -633,7 +633,7 @@ public class CoreLibManager
             // Best effort: a broken expansion must never kill the
             // worker thread, and neither cleanup step may kill the other one.
             SafeCleanup.Run("disarm expansion", () => SetExpanding(false));
-            SafeCleanup.Run("validate modifier keys", () => KeyboardHandler.ValidateModifierKeysAsync());
+            SafeCleanup.Run("validate modifier keys", () => KeyboardHandler.ValidateModifierKeys());
             // Blocked keys are replayed last, after the expanding state is cleared and the
             // modifiers are checked.
             SafeCleanup.Run("replay blocked keys", () => ReplayBlockedKeys(expansionStopwatch, ruleId));

@@ -17,7 +17,7 @@ public static class KeyboardHandler
 
     public static void RestoreModifiers(List<int> modifiers) => Modifiers.RestoreModifiers(modifiers);
 
-    public static void ValidateModifierKeysAsync() => Modifiers.ValidateModifierKeysAsync();
+    public static void ValidateModifierKeys() => Modifiers.ValidateModifierKeys();
 
     public static void SendAltEnter(int waitBetweenEvents = 0) => KeyboardSender.SendAltEnter(Modifiers, waitBetweenEvents);
 
@@ -34,15 +34,15 @@ public static class KeyboardHandler
         KeyboardSender.SendCharJumps(count, Modifiers, waitBetweenEvents);
 
     /// <summary>
-    /// Deletes and types in one batch. Callers pass <c>selectOnly: !WriteReplacesSelection</c>: true means the
-    /// abbreviation must really be erased, which is the sender's <c>forceBackspace</c>.
+    /// Deletes and types in one batch. Callers pass <c>forceBackspace: !WriteReplacesSelection</c>: true means the
+    /// abbreviation must really be erased.
     /// </summary>
-    public static bool TrySendDeleteAndType(int deleteCount, string text, bool selectOnly, int trailingLeftPresses = 0) =>
-        KeyboardSender.TrySendDeleteAndType(deleteCount, text, Modifiers, forceBackspace: selectOnly, trailingLeftPresses);
+    public static bool TrySendDeleteAndType(int deleteCount, string text, bool forceBackspace, int trailingLeftPresses = 0) =>
+        KeyboardSender.TrySendDeleteAndType(deleteCount, text, Modifiers, forceBackspace, trailingLeftPresses);
 
-    /// <summary>Deletes <paramref name="count"/> characters; <paramref name="selectOnly"/> as in <see cref="TrySendDeleteAndType"/>.</summary>
-    public static bool SendDelete(int count, int waitBetweenEvents = 0, bool selectOnly = false) =>
-        KeyboardSender.SendDelete(count, Modifiers, waitBetweenEvents, forceBackspace: selectOnly);
+    /// <summary>Deletes <paramref name="count"/> characters; <paramref name="forceBackspace"/> as in <see cref="TrySendDeleteAndType"/>.</summary>
+    public static bool SendDelete(int count, int waitBetweenEvents = 0, bool forceBackspace = false) =>
+        KeyboardSender.SendDelete(count, Modifiers, waitBetweenEvents, forceBackspace);
 
     public static void SendText(string text, int waitBetweenEvents = 0) =>
         KeyboardSender.SendText(text, Modifiers, waitBetweenEvents);

@@ -127,10 +127,8 @@ internal static class KeyboardSender
         }
 
         // Only delete what a partial Office delete left over.
-        int remaining =
-            OfficeAutomationManager.RemainingAfterPartialDelete(
-                count, GenericOfficeAutomation.PartiallyDeletedCount);
-        if (remaining != count) count = remaining;
+        count = OfficeAutomationManager.RemainingAfterPartialDelete(
+            count, GenericOfficeAutomation.PartiallyDeletedCount);
 
         if (SendDeleteToScintilla(count))
         {
@@ -421,13 +419,12 @@ internal static class KeyboardSender
         {
             // Another process can hold the clipboard open exactly when WM_PASTE is sent —
             // the target then reads nothing. Wait for it to be free first.
-            if (!ClipboardHolderWait.WaitUntilFree(150, 2, out int waited, out IntPtr holder))
+            if (!ClipboardHolderWait.WaitUntilFree(ClipboardHolderWait.DefaultMaxMillis, ClipboardHolderWait.DefaultQuietMillis, out int waited, out IntPtr holder))
             {
                 clipboardWasBusy = true;
                 log.Warn("Clipboard still held open by {} after {}ms — sending WM_PASTE anyway",
                     ClipboardHolderWait.DescribeHolder(holder), waited);
             }
-            else _ = waited;
         }
 
         // The baseline length and selection state are read only when the retry logic is enabled,
@@ -451,7 +448,7 @@ internal static class KeyboardSender
                     // The retry wait uses whatever remains of a 300 ms budget counted from the
                     // start of this method. If 220 ms have already passed, it waits at most 80 ms,
                     // and never a negative amount.
-                    ClipboardHolderWait.WaitUntilFree(Math.Max(0, 300 - (int)sw.ElapsedMilliseconds), 2, out int waitedMs, out _);
+                    ClipboardHolderWait.WaitUntilFree(Math.Max(0, ClipboardHolderWait.RetryMaxMillis - (int)sw.ElapsedMilliseconds), ClipboardHolderWait.DefaultQuietMillis, out int waitedMs, out _);
                     log.Warn("WM_PASTE inserted nothing (text length stayed {}; clipboard held at send: {}) — retrying once after {}ms", baseline,
                         clipboardWasBusy, waitedMs);
                     if (SendPasteMessage(hwnd) == IntPtr.Zero)
@@ -481,7 +478,7 @@ internal static class KeyboardSender
     {
         // A timeout or failure reports "selection present", which makes the retry check less
         // likely to fire.
-        if (WindowsNative.SendMessageTimeout(control, EM_GETSEL, IntPtr.Zero, IntPtr.Zero, 2, 200, out var packed) == IntPtr.Zero)
+        if (WindowsNative.SendMessageTimeout(control, EM_GETSEL, IntPtr.Zero, IntPtr.Zero, SMTO_ABORTIFHUNG, 200, out var packed) == IntPtr.Zero)
             return false;
         // EM_GETSEL packs the start into the low word and the end into the high word. For example,
         // 0x00050005 means start 5 and end 5, so there is no selection.
@@ -492,7 +489,7 @@ internal static class KeyboardSender
 
     private static int GetTextLength(IntPtr control)
     {
-        if (WindowsNative.SendMessageTimeout(control, WM_GETTEXTLENGTH, IntPtr.Zero, IntPtr.Zero, 2, 200, out var length) == IntPtr.Zero)
+        if (WindowsNative.SendMessageTimeout(control, WM_GETTEXTLENGTH, IntPtr.Zero, IntPtr.Zero, SMTO_ABORTIFHUNG, 200, out var length) == IntPtr.Zero)
             return -1; // query failed; treat as unknown
         return (int)length;
     }
@@ -501,8 +498,7 @@ internal static class KeyboardSender
     // (GUITHREADINFO.hwndFocus), provided it is one of the known edit classes.
     private static IntPtr FindPasteCapableControl(IntPtr owner)
     {
-        uint pid = 0;
-        var threadId = WindowsNative.GetWindowThreadProcessId(owner, out pid);
+        var threadId = WindowsNative.GetWindowThreadProcessId(owner, out _);
         if (threadId == 0) return IntPtr.Zero;
 
         // GetGUIThreadInfo fails unless cbSize is set to the size of the structure.
@@ -712,14 +708,14 @@ internal static class KeyboardSender
     {
         // The returned count is used both as the number of modifier-release events to reserve and
         // as the argument to AppendNeutralizedModifiers.
-        int order = KeyboardInputComposer.GetActiveInterferingModifiers(modifierDown);
+        int interferingModifierCount = KeyboardInputComposer.GetActiveInterferingModifiers(modifierDown);
         bool hasModifierDown = modifierDown != VirtualKeyCodes.None;
         // The capacity is the neutralized modifiers, the optional modifier down, count presses of
         // one or two events each, the modifier up, and extraCapacity. For 3 Left presses with
         // Shift and no other modifiers that is 0 + 1 + 6 + 1 = 8.
-        List<Input> input = new(order + (hasModifierDown ? 1 : 0) + count * (withUp ? 2 : 1) + (hasModifierDown ? 1 : 0) + extraCapacity);
+        List<Input> input = new(interferingModifierCount + (hasModifierDown ? 1 : 0) + count * (withUp ? 2 : 1) + (hasModifierDown ? 1 : 0) + extraCapacity);
 
-        KeyboardInputComposer.AppendNeutralizedModifiers(input, modifiers, order);
+        KeyboardInputComposer.AppendNeutralizedModifiers(input, modifiers, interferingModifierCount);
 
         // Hold the optional modifier across the key sends so apps that listen for
         // modified combos see the held state.
