@@ -39,7 +39,7 @@ namespace TypinatorExpansion.OfficeAutomation
         private const int PasteRetryBudgetMs = 4000;
         private const int UiCallTimeoutMs = 15000;
 
-        private static readonly string[] WordEditorClasses = new string[] { "_WwG" };
+        private static readonly string[] WordEditorClasses = new string[] { WordEditorWindowClass };
         private static readonly string[] PowerPointEditorClasses = new string[] { "mdiClass", "paneClassDC" };
 
         [DllImport("oleaut32.dll", SetLastError = true)]
@@ -109,16 +109,16 @@ namespace TypinatorExpansion.OfficeAutomation
             {
                 // GetActiveObject attaches to the instance the user already has running.
                 // Commands run against that live instance, which must never be quit here.
-                int hrClsid = GetActiveObject(ref clsid, IntPtr.Zero, out object clsidInstance);
+                int hr = GetActiveObject(ref clsid, IntPtr.Zero, out object activeObject);
 
                 // A negative HRESULT means failure; a null instance is treated the same way.
-                if (hrClsid < 0 || clsidInstance == null)
+                if (hr < 0 || activeObject == null)
                 {
-                    log.Info($"GetActiveObject for {clsid} failed (hr=0x{hrClsid:X8}): app not running, not yet in the ROT, or different elevation");
+                    log.Info($"GetActiveObject for {clsid} failed (hr=0x{hr:X8}): app not running, not yet in the ROT, or different elevation");
                     return null;
                 }
 
-                return clsidInstance;
+                return activeObject;
             }
             catch (Exception ex)
             {
@@ -833,7 +833,7 @@ namespace TypinatorExpansion.OfficeAutomation
                 return true;
             }
 
-            // Fall back to original method
+            // Fall back to PasteSpecial with the picture format
             return SendPasteSpecialWithFormat(WordPasteFormat.Picture);
         }
 

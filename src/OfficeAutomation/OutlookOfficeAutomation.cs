@@ -215,7 +215,7 @@ namespace TypinatorExpansion.OfficeAutomation
                 return null;
 
             OlApplication? app = null;
-            Object? obj = null;
+            Object? activeWindow = null;
             try
             {
                 app = (OlApplication?)GetActiveOfficeApplication(AppClsid);
@@ -223,12 +223,12 @@ namespace TypinatorExpansion.OfficeAutomation
 
                 // The active window is either a compose or read window (Inspector) or the main
                 // window (Explorer), where replies are edited inline.
-                obj = app.ActiveWindow();
+                activeWindow = app.ActiveWindow();
 
-                if (obj is OlInspector insp)
+                if (activeWindow is OlInspector insp)
                     return insp.WordEditor as WordDocument;
 
-                if (obj is OlExplorer expl)
+                if (activeWindow is OlExplorer expl)
                     return expl.ActiveInlineResponseWordEditor as WordDocument;
 
                 return null;
@@ -237,7 +237,7 @@ namespace TypinatorExpansion.OfficeAutomation
             {
                 // Only the window and application are released; the document returned above stays
                 // alive for the caller.
-                ReleaseCom(obj);
+                ReleaseCom(activeWindow);
                 ReleaseCom(app);
             }
         }
@@ -399,8 +399,8 @@ namespace TypinatorExpansion.OfficeAutomation
         {
             // Zero means the expansion ends without paragraph breaks, so no COM objects are
             // touched.
-            int pCount = TrailingParagraphsOfActiveExpansion();
-            if (pCount == 0) return;
+            int trailingParagraphs = TrailingParagraphsOfActiveExpansion();
+            if (trailingParagraphs == 0) return;
 
             WordDocument? doc = null;
             WordApplication? app = null;
@@ -416,7 +416,7 @@ namespace TypinatorExpansion.OfficeAutomation
 
                 // One TypeParagraph per trailing paragraph; for example, a count of 2 inserts two
                 // paragraph marks after the caret.
-                for (int i = 0; i < pCount; i++)
+                for (int i = 0; i < trailingParagraphs; i++)
                     sel.TypeParagraph();
             }
             finally

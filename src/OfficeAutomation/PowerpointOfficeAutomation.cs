@@ -49,7 +49,7 @@ namespace TypinatorExpansion.OfficeAutomation
             object? app = null;
             object? activePresentation = null;
             object? windows = null;
-            object? window1 = null;
+            object? firstWindow = null;
 
             try
             {
@@ -78,28 +78,28 @@ namespace TypinatorExpansion.OfficeAutomation
 
                 // Window collections are indexed from 1, so Item(1) is the first window of the
                 // active presentation.
-                window1 = windows.GetType().InvokeMember(
+                firstWindow = windows.GetType().InvokeMember(
                     Item,
                     System.Reflection.BindingFlags.InvokeMethod,
                     null,
                     windows,
                     new object[] { 1 }
                 );
-                if (window1 == null) return null;
+                if (firstWindow == null) return null;
 
                 // The selection itself is returned unreleased and becomes the caller's to release;
                 // the intermediate objects are released below.
-                return window1.GetType().InvokeMember(
+                return firstWindow.GetType().InvokeMember(
                     Selection,
                     System.Reflection.BindingFlags.GetProperty,
                     null,
-                    window1,
+                    firstWindow,
                     null
                 );
             }
             finally
             {
-                ReleaseCom(window1);
+                ReleaseCom(firstWindow);
                 ReleaseCom(windows);
                 ReleaseCom(activePresentation);
                 ReleaseCom(app);
@@ -250,7 +250,7 @@ namespace TypinatorExpansion.OfficeAutomation
             TextRange? frameRange = null;
             TextRange? target = null;
             TextRange? paste = null;
-            bool pasteOwnsTarget = false;
+            bool targetIsSelectionRange = false;
             try
             {
                 try
@@ -262,7 +262,7 @@ namespace TypinatorExpansion.OfficeAutomation
                         target = selectionRange;
                         // Target is then the same object as selectionRange, so the finally block
                         // must release it only once.
-                        pasteOwnsTarget = true;
+                        targetIsSelectionRange = true;
                     }
                     else
                     {
@@ -315,7 +315,7 @@ namespace TypinatorExpansion.OfficeAutomation
             {
                 ReleaseCom(paste);
                 // Skipped when target is selectionRange, which is released on the next line.
-                if (!pasteOwnsTarget) ReleaseCom(target);
+                if (!targetIsSelectionRange) ReleaseCom(target);
                 ReleaseCom(frameRange);
                 ReleaseCom(textFrame);
                 ReleaseCom(selectionRange);

@@ -117,9 +117,8 @@ namespace TypinatorExpansion.OfficeAutomation
                 // implementation.
                 if (app != null)
                 {
-                    WdPasteDataType dataType = WdPasteDataType.wdPasteBitmap;
                     sel = app.Selection;
-                    sel.PasteSpecial(Type.Missing, false, Type.Missing, false, dataType);
+                    sel.PasteSpecial(Type.Missing, false, Type.Missing, false, WdPasteDataType.wdPasteBitmap);
                     return true;
                 }
             }
@@ -166,8 +165,8 @@ namespace TypinatorExpansion.OfficeAutomation
         /// </summary>
         private void AppendTrailingParagraphsIfNeeded()
         {
-            int pCount = TrailingParagraphsOfActiveExpansion();
-            if (pCount == 0) return;
+            int trailingParagraphs = TrailingParagraphsOfActiveExpansion();
+            if (trailingParagraphs == 0) return;
 
             WordApplication? app = null;
             WordSelection? sel = null;
@@ -177,7 +176,7 @@ namespace TypinatorExpansion.OfficeAutomation
                 sel = app?.Selection;
                 if (sel == null) return;
 
-                for (int i = 0; i < pCount; i++)
+                for (int i = 0; i < trailingParagraphs; i++)
                 {
                     sel.TypeParagraph();
                 }
