@@ -301,10 +301,10 @@ public static class ClipboardLibHelper
     }
 
     [STAThread]
-    public static void CopyToClipboard(string serialize)
+    public static void CopyToClipboard(string text)
     {
         DataPackage dataPackage = new();
-        dataPackage.SetText(serialize);
+        dataPackage.SetText(text);
         int setAttempts = 1;
 
         while (true)
@@ -873,35 +873,34 @@ public static class ClipboardLibHelper
         {
             PumpingSleep(settleMillis);
         }
-        const int attempts = RestoreRetryAttempts;
         int lastResult = -1;
         // Fixed at 10 attempts 10 ms apart, about 100 ms plus the settle time before it gives up.
-        for (int attempt = 1; attempt <= attempts; attempt++)
+        for (int attempt = 1; attempt <= RestoreRetryAttempts; attempt++)
         {
             lastResult = ClipboardLibWrapper.RestoreClipboard(handle, 0);
             if (lastResult >= 0)
             {
                 if (attempt > 1)
                 {
-                    log.Info("Clipboard restore succeeded on attempt {}/{} (result {})", attempt, attempts, lastResult);
+                    log.Info("Clipboard restore succeeded on attempt {}/{} (result {})", attempt, RestoreRetryAttempts, lastResult);
                 }
                 return true;
             }
             PumpingSleep(RestoreRetryIntervalMillis);
         }
-        log.Warn("Clipboard restore gave up after {} attempts with result {}", attempts, lastResult);
+        log.Warn("Clipboard restore gave up after {} attempts with result {}", RestoreRetryAttempts, lastResult);
         return false;
     }
 
     internal static void Flush(Action flush)
     {
         var successfullyFlushed = false;
-        var attempy = 0;
-        while (!successfullyFlushed && attempy < FlushMaxAttempts)
+        var attempt = 0;
+        while (!successfullyFlushed && attempt < FlushMaxAttempts)
         {
             try
             {
-                attempy++;
+                attempt++;
                 flush.Invoke();
                 successfullyFlushed = true;
             }
@@ -909,21 +908,21 @@ public static class ClipboardLibHelper
             {
                 // Clipboard busy / open by another process; retry.
                 var owner = WindowsNative.GetClipboardOwner();
-                log.Warn("Clipboard busy on flush (hr={}, owner={}), retry {}/{}", e.ErrorCode, DescribeWindowOwner(owner), attempy, FlushMaxAttempts);
+                log.Warn("Clipboard busy on flush (hr={}, owner={}), retry {}/{}", e.ErrorCode, DescribeWindowOwner(owner), attempt, FlushMaxAttempts);
                 // The backoff grows with the attempt: 1 ms, then 2 ms, up to 10 ms, over at most
                 // 15 attempts.
-                Wait(Math.Min(10, attempy), "Flush clipboard busy");
+                Wait(Math.Min(10, attempt), "Flush clipboard busy");
             }
             catch (Exception e)
             {
-                log.Warn("Flushing clipboard failed with {}, retry {}/{}", e, attempy, FlushMaxAttempts);
-                Wait(Math.Min(10, attempy), "Flush exception");
+                log.Warn("Flushing clipboard failed with {}, retry {}/{}", e, attempt, FlushMaxAttempts);
+                Wait(Math.Min(10, attempt), "Flush exception");
             }
         }
         if (!successfullyFlushed)
         {
             log.Warn("Could not flush clipboard within {} retries — out-of-process readers may not see the expansion, so a clipboard paste can insert nothing until the clipboard is free",
-                     attempy);
+                     attempt);
         }
     }
 
