@@ -51,7 +51,7 @@ public static class ExpansionTiming
     /// Starts one interval in the past, so the first slow warning is not held back by the rate
     /// limit.
     /// </summary>
-    private static long _lastSlowWarningTicks = -1_800_000;
+    private static long _lastSlowWarningMs = -SlowWarningIntervalMs;
     private static double _movingAverageMicros;
     private static int _movingAverageSamples;
 
@@ -81,7 +81,7 @@ public static class ExpansionTiming
             DeleteAndWrite.Reset();
             Cursor.Reset();
             PerEvent.Reset();
-            _lastSlowWarningTicks = -1_800_000;
+            _lastSlowWarningMs = -SlowWarningIntervalMs;
             _movingAverageMicros = 0;
             _movingAverageSamples = 0;
             _slowWarningsRaised = 0;
@@ -131,12 +131,12 @@ public static class ExpansionTiming
             long now = Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
             // now is in milliseconds, so the interval is compared in ms and
             // not Stopwatch ticks.
-            if (now - _lastSlowWarningTicks < SlowWarningIntervalMs)
+            if (now - _lastSlowWarningMs < SlowWarningIntervalMs)
             {
                 return;
             }
 
-            _lastSlowWarningTicks = now;
+            _lastSlowWarningMs = now;
             _slowWarningsRaised++;
         }
 

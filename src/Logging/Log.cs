@@ -45,7 +45,7 @@ public class Log
     }
     protected static readonly Log log = new();
     protected static readonly LogLevel DefaultLogLevel = LogLevel.WARN;
-    protected static bool _intialized = false;
+    protected static bool _initialized = false;
     protected static bool _enabled = false;
     protected static bool _debug = false;
     protected static bool _stackTrace = false;
@@ -192,7 +192,7 @@ public class Log
             ConfigureNLog();
         }
 
-        _intialized = true;
+        _initialized = true;
         // Logged after initialization so it obeys the level just parsed; with the default WARN or
         // higher it is dropped.
         log.Info("Parsed command line arguments: {}", args);
@@ -257,7 +257,7 @@ public class Log
             }
         }
         message = FillPlaceholders(message, args);
-        message = exceptionTexts == null ? TruncateFreeText(message, null) : TruncateFreeText(message, exceptionTexts);
+        message = TruncateFreeText(message, exceptionTexts);
         LogMessage logMessage = LogMessage.Create(level, message, _source);
         // A NONE-level message is written as Info, because mapping NONE gives Off.
         _nlogLogger.Log(level == LogLevel.NONE ? NLog.LogLevel.Info : MapNLogLevel(level), logMessage.ToString());
@@ -663,9 +663,9 @@ public class Log
     public bool IsDebugEnabled() => false;
     public bool IsTraceEnabled() => false;
 
-    public void SetLevel(LogLevel l)
+    public void SetLevel(LogLevel level)
     {
-        _logLevel = l;
+        _logLevel = level;
     }
 
     public static void Out(string s)

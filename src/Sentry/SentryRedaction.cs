@@ -254,7 +254,7 @@ public static class SentryRedaction
             return new Breadcrumb(
                 message ?? "Unknown",
                 breadcrumb.Type ?? "Unknown",
-                scrubbedData ?? (IReadOnlyDictionary<string, string>)data,
+                scrubbedData ?? data,
                 breadcrumb.Category,
                 breadcrumb.Level);
         }

@@ -168,8 +168,8 @@ public static class SessionSentinel
         }
 
         // Duplicate keys resolve to the last well-formed occurrence.
-        return started is { } st && pid is { } p2
-            ? new PreviousSession(st, p2, version)
+        return started is { } startedLocal && pid is { } processId
+            ? new PreviousSession(startedLocal, processId, version)
             : null;
     }
 }
