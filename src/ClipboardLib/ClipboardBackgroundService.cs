@@ -18,8 +18,6 @@ namespace TypinatorExpansion.ClipboardLib
 
         private void OnClipboardChanged(object? sender, EventArgs e)
         {
-            // Fire and forget - don't await, it captures WM_CLIPBOARDUPDATE early.
-#pragma warning disable CS4014 // Fire and forget
             try
             {
                 // Any exception thrown synchronously is swallowed so clipboard notifications keep
@@ -30,7 +28,6 @@ namespace TypinatorExpansion.ClipboardLib
             {
                 // Ignore clipboard change handling errors
             }
-#pragma warning restore CS4014
         }
 
         public void Dispose()

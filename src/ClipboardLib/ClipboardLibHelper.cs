@@ -926,7 +926,7 @@ public static class ClipboardLibHelper
         }
     }
 
-    // waitMillis is the max time to wait (Wait time * WaitRetries)
+    // millis is the max time to wait (Wait time * WaitRetries)
     // waitWhileTrue spares waiting when the function is already `false` at first call
     // minWaitMillis is the min time to wait (default 0)
     // maxRetry is the max retry number to call waitWhileTrue (default 10)

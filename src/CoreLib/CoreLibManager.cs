@@ -1813,7 +1813,7 @@ public class CoreLibManager
 
     /// <summary>
     /// Tries to acquire the sync gate.
-    /// See <see cref="SyncGate"/> for the lock order rules.
+    /// See <see cref="SyncGate"/> for what the gate serialises.
     /// </summary>
     protected static bool TryEnterSync() => SyncGate.TryEnter();
 

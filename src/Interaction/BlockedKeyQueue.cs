@@ -51,7 +51,7 @@ public static class BlockedKeyQueue
     private static int _replayEnqueuesInFlight;
 
     /// <summary>
-    /// Atomically increments the counter only while replaying — used by <c>KeyboardHandler</c>'s
+    /// Atomically increments the counter only while replaying — used by <c>TypinatorInputListener</c>'s
     /// hook-enqueue guard instead of checking <see cref="IsReplaying"/> and enqueueing in
     /// separate steps, so a key enqueued during a replay is still picked up by the drain loop.
     /// <see cref="EndReplayEnqueue"/> releases the guard once the enqueue completes.

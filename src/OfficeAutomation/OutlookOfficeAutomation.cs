@@ -169,7 +169,7 @@ namespace TypinatorExpansion.OfficeAutomation
             }
             // Only reached after an exception; the early returns above give false without trying
             // the keystroke path.
-            return base.DoSendBackspace(count); // fallback to virtual-key approach
+            return base.DoSendBackspace(count); // fallback to the generic range delete and TypeBackspace
         }
 
         /// <summary>

@@ -421,12 +421,12 @@ namespace TypinatorExpansion.OfficeAutomation
             ExpansionSettings.IsPowerpoint && IsFocusInPowerPointEditingSurface();
 
         /// <summary>
-        /// Sends "count" left/backspace keystrokes using the Powerpoint automation team.
+        /// Sends "count" left/backspace keystrokes using the Powerpoint automation.
         /// </summary>
         public static bool SendDelete(int count) => UsePowerpointAutomation() && Instance.SendBackspace(count);
 
         /// <summary>
-        /// Inserts plain "text" at the caret of Powerpoint using the Powerpoint automation team.
+        /// Inserts plain "text" at the caret of Powerpoint using the Powerpoint automation.
         /// </summary>
         public static bool SendText(string text) => UsePowerpointAutomation() && Instance.SendTextToActiveDocument(text);
 
@@ -437,17 +437,17 @@ namespace TypinatorExpansion.OfficeAutomation
         public static bool Paste(bool isBitmap) => UsePowerpointAutomation() && Instance.PasteToActiveDocument(isBitmap);
 
         /// <summary>
-        /// Sends "count" cursor-left keystrokes using the Powerpoint automation team.
+        /// Sends "count" cursor-left keystrokes using the Powerpoint automation.
         /// </summary>
         public static bool SendLeft(int count) => UsePowerpointAutomation() && Instance.SendLeftToActiveDocument(count);
 
         /// <summary>
-        /// Sends "count" cursor-right keystrokes using the Powerpoint automation team.
+        /// Sends "count" cursor-right keystrokes using the Powerpoint automation.
         /// </summary>
         public static bool SendRight(int count) => UsePowerpointAutomation() && Instance.SendRightToActiveDocument(count);
 
         /// <summary>
-        /// Sends "count" line jump keystrokes using the Powerpoint automation team.
+        /// Sends "count" line jump keystrokes using the Powerpoint automation.
         /// </summary>
         public static bool SendLineJumps(int count) => UsePowerpointAutomation() && Instance.SendLineJumpsToActiveDocument(count);
     }

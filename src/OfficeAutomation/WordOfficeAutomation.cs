@@ -196,12 +196,12 @@ namespace TypinatorExpansion.OfficeAutomation
             ExpansionSettings.IsWinword && IsFocusInWordEditingSurface();
 
         /// <summary>
-        /// Sends "count" left/backspace keystrokes using the Word automation team.
+        /// Sends "count" left/backspace keystrokes using the Word automation.
         /// </summary>
         public static bool SendDelete(int count) => UseWordAutomation() && Instance.SendBackspace(count);
 
         /// <summary>
-        /// Inserts plain "text" at the caret of Word using the Word automation team.
+        /// Inserts plain "text" at the caret of Word using the Word automation.
         /// </summary>
         public static bool SendText(string text) => UseWordAutomation() && Instance.SendTextToActiveDocument(text);
 
@@ -212,17 +212,17 @@ namespace TypinatorExpansion.OfficeAutomation
         public static bool Paste(bool isBitmap) => UseWordAutomation() && Instance.PasteToActiveDocument(isBitmap);
 
         /// <summary>
-        /// Sends "count" cursor-left keystrokes using the Word automation team.
+        /// Sends "count" cursor-left keystrokes using the Word automation.
         /// </summary>
         public static bool SendLeft(int count) => UseWordAutomation() && Instance.SendLeftToActiveDocument(count);
 
         /// <summary>
-        /// Sends "count" cursor-right keystrokes using the Word automation team.
+        /// Sends "count" cursor-right keystrokes using the Word automation.
         /// </summary>
         public static bool SendRight(int count) => UseWordAutomation() && Instance.SendRightToActiveDocument(count);
 
         /// <summary>
-        /// Sends "count" line jump keystrokes using the Word automation team.
+        /// Sends "count" line jump keystrokes using the Word automation.
         /// </summary>
         public static bool SendLineJumps(int count) => UseWordAutomation() && Instance.SendLineJumpsToActiveDocument(count);
     }
